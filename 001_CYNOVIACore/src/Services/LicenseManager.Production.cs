@@ -177,13 +177,13 @@ namespace CYNOVIA.Core.Services
             var now = DateTime.Now;
             if (now > Current.ExpiryDate.Value)
             {
-                return LicenseType.Expired;
+                return LicenseType.FullExpired;
             }
 
             // Pokud zbývá 30 dní a méně, je to "blížící se vypršení"
             if ((Current.ExpiryDate.Value - now).TotalDays <= 30)
             {
-                return LicenseType.ExpiringSoon;
+                return LicenseType.FullExpiringSoon;
             }
 
             return LicenseType.Full;

@@ -425,7 +425,7 @@ namespace CYNOVIA.Core.VFS
         /// Each file is then streamed to disk with progress measured against the total uncompressed
         /// size.
         /// </summary>
-        public async Task<List<(string EntryKey, string LocalFilePath)>> ExtractItemsToDirectoryAsync(IEnumerable<FileSystemItem> items, string destinationDirectory, IProgress<OperationProgress>? progress = null, CancellationToken ct = default)
+        public async Task<List<(string localPath, string entryKey)>> ExtractItemsToDirectoryAsync(IEnumerable<FileSystemItem> items, string destinationDirectory, IProgress<OperationProgress>? progress = null, CancellationToken ct = default)
         {
             var result = new List<(string, string)>();
             await Task.Run(() =>

@@ -1,0 +1,92 @@
+using System.Formats.Tar;
+using CYNOVIA.Core.VFS;
+using Xunit;
+
+namespace CYNOVIA.Core.Tests
+{
+    public class ArchiveProviderTests
+    {
+        private static async Task<string> ReadEntry(ArchiveFileSystemProvider archive, string path)
+        {
+            using var reader = new StreamReader(await archive.OpenReadAsync(path));
+            return await reader.ReadToEndAsync();
+        }
+
+        private static async Task<string[]> Names(ArchiveFileSystemProvider archive, string path) =>
+            (await archive.GetItemsAsync(path)).Where(i => !i.IsParentLink).Select(i => i.Name).OrderBy(n => n).ToArray();
+
+        [Fact]
+        public async Task ZipBrowseReadExtractAddAndDelete()
+        {
+            using var dir = new TempDir();
+            string zip = dir.Zip();
+            using var archive = new ArchiveFileSystemProvider(zip);
+
+            var root = await archive.GetItemsAsync(zip + "#");
+            Assert.Equal(dir.Path, root[0].FullPath);
+            Assert.Equal(new[] { "docs", "top.txt" }, await Names(archive, zip + "#"));
+            var docs = await archive.GetItemsAsync(zip + "#docs");
+            Assert.Equal(zip + "#", docs[0].FullPath);
+            Assert.Equal(new[] { "a.txt", "sub" }, await Names(archive, zip + "#docs"));
+            Assert.Equal("beta", await ReadEntry(archive, zip + "#docs/sub/b.txt"));
+
+            string outDir = Path.Combine(dir.Path, "out");
+            var extracted = await archive.ExtractItemsToDirectoryAsync(docs.Where(i => !i.IsParentLink), outDir);
+            Assert.Equal("alpha", File.ReadAllText(Path.Combine(outDir, "a.txt")));
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(outDir, "sub", "b.txt")));
+            Assert.All(extracted, e => Assert.True(File.Exists(e.localPath)));
+
+            await archive.AddFilesToArchiveAsync(new[] { (dir.File("new.txt", "fresh"), "docs/new.txt") });
+            Assert.Equal("fresh", await ReadEntry(archive, zip + "#docs/new.txt"));
+
+            await archive.DeleteFileAsync(zip + "#top.txt");
+            await archive.DeleteDirectoryAsync(zip + "#docs");
+            Assert.Empty(await Names(archive, zip + "#"));
+        }
+
+        [Fact]
+        public async Task TarIsRepackedOnAddAndDelete()
+        {
+            using var dir = new TempDir();
+            var src = new TempDir();
+            src.File("docs/a.txt", "alpha");
+            src.File("top.txt", "top");
+            string tar = Path.Combine(dir.Path, "t.tar");
+            TarFile.CreateFromDirectory(src.Path, tar, false);
+            src.Dispose();
+            using var archive = new ArchiveFileSystemProvider(tar);
+
+            Assert.Equal(new[] { "a.txt" }, await Names(archive, tar + "#docs"));
+            await archive.AddFilesToArchiveAsync(new[] { (dir.File("n.txt", "new"), "docs/n.txt") });
+            Assert.Equal("new", await ReadEntry(archive, tar + "#docs/n.txt"));
+            Assert.Equal("alpha", await ReadEntry(archive, tar + "#docs/a.txt"));
+
+            await archive.DeleteDirectoryAsync(tar + "#docs");
+            Assert.Equal(new[] { "top.txt" }, await Names(archive, tar + "#"));
+        }
+
+        [Fact]
+        public async Task PackedArchivesExtractBack()
+        {
+            using var dir = new TempDir();
+            string folder = Path.GetDirectoryName(dir.File("src/tree/inner/c.txt", "gamma"))!;
+            string single = dir.File("src/one.txt", "one");
+            string tree = Path.Combine(dir.Path, "src", "tree");
+
+            foreach (var name in new[] { "p.zip", "p.tar.gz" })
+            {
+                string archivePath = Path.Combine(dir.Path, name);
+                if (name.EndsWith(".zip"))
+                    await ArchiveFileSystemProvider.CreateZipArchiveAsync(archivePath, new[] { tree, single });
+                else
+                    await ArchiveFileSystemProvider.CreateTarArchiveAsync(archivePath, new[] { tree, single });
+
+                string outDir = Path.Combine(dir.Path, "x_" + name);
+                using var archive = new ArchiveFileSystemProvider(archivePath);
+                await archive.ExtractAllAsync(outDir);
+                Assert.Equal("gamma", File.ReadAllText(Path.Combine(outDir, "tree", "inner", "c.txt")));
+                Assert.Equal("one", File.ReadAllText(Path.Combine(outDir, "one.txt")));
+            }
+        }
+    }
+}
