@@ -36,3 +36,40 @@ namespace CYNOVIA.Core.Tests
         }
     }
 }
+
+namespace CYNOVIA.Core.Tests
+{
+    using CYNOVIA.Core.Models;
+
+    /// <summary>The loopback FTP and SSH servers that test.sh starts, read from its variables.</summary>
+    public static class TestServers
+    {
+        private static string Env(string name) =>
+            Environment.GetEnvironmentVariable(name) ?? throw new InvalidOperationException(name + " is not set: run the tests through test.sh");
+
+        public static ConnectionProfile Ftp() => new()
+        {
+            Name = "Test FTP",
+            Protocol = FileSystemType.Ftp,
+            Host = Env("DALDENOR_FTP_HOST"),
+            Port = int.Parse(Env("DALDENOR_FTP_PORT")),
+            Username = Env("DALDENOR_FTP_USER"),
+            Password = Env("DALDENOR_FTP_PASS")
+        };
+
+        public static ConnectionProfile Sftp() => new()
+        {
+            Name = "Test SFTP",
+            Protocol = FileSystemType.Sftp,
+            Host = Env("DALDENOR_SSH_HOST"),
+            Port = int.Parse(Env("DALDENOR_SSH_PORT")),
+            Username = Env("DALDENOR_SSH_USER"),
+            PrivateKeyPath = Env("DALDENOR_SSH_KEY"),
+            InitialRemotePath = Env("DALDENOR_SFTP_DIR")
+        };
+
+        /// <summary>A fresh folder on the server: below the FTP root, or below the SFTP test folder.</summary>
+        public static string NewRemoteDir(ConnectionProfile profile) =>
+            (profile.Protocol == FileSystemType.Ftp ? "" : profile.InitialRemotePath) + "/t" + Guid.NewGuid().ToString("N")[..8];
+    }
+}

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CYNOVIA.Core.Models;
+using CYNOVIA.Core.Services;
 
 namespace CYNOVIA.Core.VFS
 {
@@ -340,9 +341,9 @@ namespace CYNOVIA.Core.VFS
             }
 
             // ----------------------------------------------------------------
-            // Case 4: FTP/SFTP → archive  (download then AddFilesToArchive)
+            // Case 4: FTP/SFTP/ISO → archive  (download then AddFilesToArchive)
             // ----------------------------------------------------------------
-            if (isSourceRemote && isTargetArchive)
+            if ((isSourceRemote || sourceProvider.ProviderType == FileSystemType.Iso) && isTargetArchive)
             {
                 if (targetProvider is ArchiveFileSystemProvider tgtArchFtp)
                 {
@@ -899,6 +900,13 @@ namespace CYNOVIA.Core.VFS
         {
             await ExecuteWithRetryAsync(async () =>
             {
+                // A local delete that is not permanent goes to the recycle bin when the setting
+                // asks for it.
+                if (!permanent && provider.ProviderType == FileSystemType.Local && SettingsManager.Instance.Current.DeleteToRecycleBin)
+                {
+                    LocalFileSystemProvider.MoveToRecycleBin(item.FullPath);
+                    return;
+                }
                 if (item.IsDirectory)
                 {
                     await provider.DeleteDirectoryAsync(item.FullPath, true, ct);
