@@ -597,13 +597,13 @@ namespace CYNOVIA.Core.VFS
             IProgress<OperationProgress>? progress,
             CancellationToken ct)
         {
-            // The folder is recreated under its own name. Extraction happens inside it, so entries
-            // keep their structure relative to the directory.
+            // The folder is recreated under its own name. Extraction already puts each entry
+            // below the folder's name, so it runs in the target directory itself.
             var destDir = Path.Combine(LocalFileSystemProvider.NormalizeLocalPath(targetDirectory), dirItem.Name);
             if (!Directory.Exists(destDir))
                 Directory.CreateDirectory(destDir);
 
-            await srcArch.ExtractItemsToDirectoryAsync([dirItem], destDir, progress, ct);
+            await srcArch.ExtractItemsToDirectoryAsync([dirItem], LocalFileSystemProvider.NormalizeLocalPath(targetDirectory), progress, ct);
 
             if (isMove)
                 await DeleteItemFromArchive(srcArch, dirItem, progress, ct);
