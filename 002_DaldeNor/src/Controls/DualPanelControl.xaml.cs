@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using CYNOVIA.Core.Models;
 using CYNOVIA.Core.VFS;
 
@@ -12,5 +13,19 @@ namespace DaldeNor.Controls
         public string Path { get; set; } = "C:\\";
         public IFileSystemProvider Provider { get; set; }
         public ConnectionProfile Profile { get; set; }
+    }
+
+    /// <summary>
+    /// The two file panels side by side with a splitter between them.
+    /// </summary>
+    public partial class DualPanelControl : UserControl
+    {
+        public FilePanelControl LeftPanel => LeftPanelControl;
+        public FilePanelControl RightPanel => RightPanelControl;
+
+        public DualPanelControl()
+        {
+            InitializeComponent();
+        }
     }
 }
