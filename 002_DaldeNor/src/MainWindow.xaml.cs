@@ -103,18 +103,28 @@ namespace DaldeNor
             DockedTerminal.Dispose();
         }
 
-        private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+        /// <summary>
+        /// The F-keys work wherever the focus is in the window; Shift picks the permanent delete.
+        /// </summary>
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (Keyboard.Modifiers != ModifierKeys.None && Keyboard.Modifiers != ModifierKeys.Shift) return;
             bool shift = Keyboard.Modifiers == ModifierKeys.Shift;
-            e.Handled = true;
-            switch (e.Key)
+            // F10 arrives as a system key, because it would otherwise open the menu.
+            var key = e.Key == Key.System ? e.SystemKey : e.Key;
+            if (key == Key.F9 && !shift)
             {
-                case Key.F9 when !shift: ShowTerminal(DockedTerminal.Visibility != Visibility.Visible); break;
-                case Key.F12 when !shift: MenuSettings_Click(sender, e); break;
-                default:
-                    e.Handled = await HandleFileKeyAsync(e.Key, shift) || HandleNetworkKey(e.Key, shift);
-                    break;
+                ShowTerminal(DockedTerminal.Visibility != Visibility.Visible);
+                e.Handled = true;
+            }
+            else if (key == Key.F12 && !shift)
+            {
+                MenuSettings_Click(sender, e);
+                e.Handled = true;
+            }
+            else
+            {
+                e.Handled = HandleFileKey(key, shift) || HandleNetworkKey(key, shift);
             }
         }
 

@@ -1,4 +1,5 @@
 using System.Formats.Tar;
+using CYNOVIA.Core.Services;
 using CYNOVIA.Core.VFS;
 using Xunit;
 
@@ -87,6 +88,31 @@ namespace CYNOVIA.Core.Tests
                 Assert.Equal("gamma", File.ReadAllText(Path.Combine(outDir, "tree", "inner", "c.txt")));
                 Assert.Equal("one", File.ReadAllText(Path.Combine(outDir, "one.txt")));
             }
+        }
+    
+        [Fact]
+        public async Task ZipFollowsTheCompressionLevelSetting()
+        {
+            using var dir = new TempDir();
+            string text = string.Concat(Enumerable.Range(0, 20000).Select(i => $"řádek {i % 97} {i * 7919 % 1000} "));
+            string[] files = { dir.File("a.txt", text), dir.File("b.txt", text.ToUpperInvariant()) };
+            var settings = SettingsManager.Instance.Current;
+            var sizes = new Dictionary<string, long>();
+            try
+            {
+                foreach (var level in new[] { "Fastest", "Smallest" })
+                {
+                    settings.DefaultCompressionLevel = level;
+                    string zip = Path.Combine(dir.Path, level + ".zip");
+                    await ArchiveFileSystemProvider.CreateZipArchiveAsync(zip, files);
+                    sizes[level] = new FileInfo(zip).Length;
+                    using var archive = new ArchiveFileSystemProvider(zip);
+                    Assert.Equal(text, await ReadEntry(archive, zip + "#a.txt"));
+                    Assert.Equal(text.ToUpperInvariant(), await ReadEntry(archive, zip + "#b.txt"));
+                }
+            }
+            finally { settings.DefaultCompressionLevel = "Optimal"; }
+            Assert.True(sizes["Smallest"] < sizes["Fastest"], $"{sizes["Smallest"]} < {sizes["Fastest"]}");
         }
     }
 }

@@ -1015,6 +1015,14 @@ namespace CYNOVIA.Core.VFS
 
                 HardwareAccelerationHelper.Initialize();
                 int cpuCount = Environment.ProcessorCount;
+                // The level chosen in the settings: "Fastest", "Smallest" or anything else for
+                // Optimal.
+                var level = SettingsManager.Instance.Current.DefaultCompressionLevel switch
+                {
+                    "Fastest" => CompressionLevel.Fastest,
+                    "Smallest" => CompressionLevel.SmallestSize,
+                    _ => CompressionLevel.Optimal
+                };
 
                 using var fs = new FileStream(archivePath, FileMode.Create, FileAccess.Write, FileShare.None, 262144);
                 using var archive = new System.IO.Compression.ZipArchive(fs, ZipArchiveMode.Create);
@@ -1078,7 +1086,7 @@ namespace CYNOVIA.Core.VFS
                         foreach (var chunk in compressedChunks)
                         {
                             ct.ThrowIfCancellationRequested();
-                            var entry = archive.CreateEntry(chunk.EntryName, CompressionLevel.Optimal);
+                            var entry = archive.CreateEntry(chunk.EntryName, level);
 
                             // Empty data means one of three cases: a large file, a failed read, or
                             // a genuinely empty file. All of these go through the streaming
@@ -1127,7 +1135,7 @@ namespace CYNOVIA.Core.VFS
                     string fp = f.FullPath;
                     string rp = f.RelativeName;
 
-                    using var entryStream = archive.CreateEntry(rp, CompressionLevel.Optimal).Open();
+                    using var entryStream = archive.CreateEntry(rp, level).Open();
                     using var readFs = new FileStream(fp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 131072);
                     byte[] buf = new byte[131072];
                     int br;
