@@ -38,7 +38,11 @@ namespace DaldeNor
             WirePanel(LeftPanel, RightPanel);
             WirePanel(RightPanel, LeftPanel);
 
-            DockedTerminal.CloseRequested += () => ShowTerminal(false);
+            DockedTerminal.CloseRequested += () =>
+            {
+                DockedTerminal.Dispose();
+                ShowTerminal(false);
+            };
             DockedTerminal.DetachRequested += DetachTerminal;
 
             Loaded += async (s, e) =>
@@ -141,16 +145,24 @@ namespace DaldeNor
 
         private void DetachTerminal()
         {
-            _terminalWindow = new TerminalWindow { Owner = this };
-            _terminalWindow.Terminal.CopyStateFrom(DockedTerminal);
-            _terminalWindow.DockRequested += () =>
+            var window = new TerminalWindow { Owner = this };
+            bool docked = false;
+            window.Terminal.CopyStateFrom(DockedTerminal);
+            window.DockRequested += () =>
             {
-                DockedTerminal.CopyStateFrom(_terminalWindow.Terminal);
+                docked = true;
+                DockedTerminal.CopyStateFrom(window.Terminal);
                 ShowTerminal(true);
             };
-            _terminalWindow.Closed += (s, e) => _terminalWindow = null;
+            // Closed without docking back: the SSH session ends with the window.
+            window.Closed += (s, e) =>
+            {
+                if (!docked) window.Terminal.Dispose();
+                _terminalWindow = null;
+            };
+            _terminalWindow = window;
             ShowTerminal(false);
-            _terminalWindow.Show();
+            window.Show();
         }
 
         // === Menu ===
