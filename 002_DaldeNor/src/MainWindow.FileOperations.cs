@@ -67,11 +67,12 @@ namespace DaldeNor
 
         /// <summary>
         /// Runs one operation under its own progress dialog; its Cancel button ends the work, and
-        /// both panels are refreshed afterwards.
+        /// both panels are reloaded afterwards.
         /// </summary>
         private async Task RunWithProgressAsync(string title, Func<TransferProgressDialog, CancellationToken, Task> work)
         {
             using var cts = new CancellationTokenSource();
+            string leftDirectory = LeftPanel.CurrentProvider.CurrentDirectory, rightDirectory = RightPanel.CurrentProvider.CurrentDirectory;
             var dialog = new TransferProgressDialog(cts, title) { Owner = this };
             dialog.Show();
             try
@@ -86,7 +87,10 @@ namespace DaldeNor
             finally
             {
                 dialog.Close();
-                await RefreshPanelsAsync();
+                // Listing folders during the work moves a provider's current folder, so each
+                // panel reloads the folder it showed before.
+                await LeftPanel.NavigateToAsync(leftDirectory, LeftPanel.CurrentProvider, null, true);
+                await RightPanel.NavigateToAsync(rightDirectory, RightPanel.CurrentProvider, null, true);
             }
         }
 

@@ -29,6 +29,25 @@ namespace CYNOVIA.Core.Tests
         }
 
         [Fact]
+        public void SettingsAndLastSessionAreKeptOnDisk()
+        {
+            var manager = new SettingsManager();
+            Assert.Equal(("cs", "Dark", "Cyan", 12, 30, 15, "zip", "Optimal"),
+                (manager.Current.Language, manager.Current.ThemeMode, manager.Current.ThemeAccent, manager.Current.FontSize,
+                 manager.Current.NetworkKeepAliveSeconds, manager.Current.NetworkTimeoutSeconds, manager.Current.DefaultArchiveFormat, manager.Current.DefaultCompressionLevel));
+            manager.Current.Language = "de";
+            manager.Current.LastRightPanel = Panel("D:\\work");
+            manager.Current.LastActiveSide = "Right";
+            manager.Save();
+            try
+            {
+                var saved = new SettingsManager().Current;
+                Assert.Equal(("de", "D:\\work", "Right"), (saved.Language, saved.LastRightPanel!.Tabs[0].Path, saved.LastActiveSide));
+            }
+            finally { SettingsManager.Instance.Save(); }
+        }
+
+        [Fact]
         public void ConnectionsAreKeptOnDisk()
         {
             var manager = new ConnectionManager();

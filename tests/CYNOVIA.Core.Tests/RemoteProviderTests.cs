@@ -89,9 +89,9 @@ namespace CYNOVIA.Core.Tests
         {
             using var dir = new TempDir();
             string iso = BuildIso(dir);
-            using var provider = (IsoFileSystemProvider)VfsManager.CreateProvider(iso + "#");
+            using var provider = (IsoFileSystemProvider)VfsManager.CreateProvider(iso);
 
-            var root = await provider.GetItemsAsync(iso + "#");
+            var root = await provider.GetItemsAsync(iso);
             Assert.Equal(dir.Path, root[0].FullPath);
             Assert.Equal(new[] { "docs", "readme.txt" }, root.Skip(1).Select(i => i.Name).OrderBy(n => n));
             var docs = await provider.GetItemsAsync(iso + "#docs");

@@ -80,7 +80,8 @@ namespace CYNOVIA.Core.VFS
                 lock (_lock)
                 {
                     var reader = Reader();
-                    string key = EntryKey(path);
+                    // The image's own path, without '#', lists its root.
+                    string key = path.Contains('#') ? EntryKey(path) : "";
                     string prefix = key == "" ? "" : key + "/";
                     int slash = key.LastIndexOf('/');
                     var items = new List<FileSystemItem>
