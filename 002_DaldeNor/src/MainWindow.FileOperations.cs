@@ -114,12 +114,7 @@ namespace DaldeNor
 
         private Task CopyOrMoveAsync(bool isMove)
         {
-            var items = ActivePanel.SelectedItems;
-            if (items.Count == 0) return Task.CompletedTask;
-            string target = OtherPanel.CurrentProvider.CurrentDirectory;
-            string verb = isMove ? LocalizationManager.GetString("Menu_Move", "Přesunout") : LocalizationManager.GetString("Menu_Copy", "Kopírovat");
-            if (!CyberMessageBox.Confirm(this, $"{verb}: {items.Count} položek\n\ndo: {target}", verb, CyberDialogType.Question)) return Task.CompletedTask;
-            return TransferAsync(ActivePanel.CurrentProvider, items, OtherPanel.CurrentProvider, target, isMove);
+            return TransferAsync(ActivePanel.CurrentProvider, ActivePanel.SelectedItems, OtherPanel.CurrentProvider, OtherPanel.CurrentProvider.CurrentDirectory, isMove);
         }
 
         /// <summary>
@@ -288,8 +283,9 @@ namespace DaldeNor
             if (input.ShowDialog() != true || string.IsNullOrWhiteSpace(input.InputText)) return;
             var masks = input.InputText.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                 .Select(m => new Regex("^" + Regex.Escape(m).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase)).ToList();
-            var provider = VfsManager.CreateProvider(ActivePanel.CurrentProvider.CurrentDirectory, (ActivePanel.CurrentProvider as FtpFileSystemProvider)?.Profile ?? (ActivePanel.CurrentProvider as SftpFileSystemProvider)?.Profile);
-            string root = ActivePanel.CurrentProvider.CurrentDirectory;
+            var panel = ActivePanel;
+            var provider = panel.CurrentProvider;
+            string root = provider.CurrentDirectory;
             var found = new List<string>();
             var folders = new Queue<string>(new[] { root });
             try
@@ -310,7 +306,8 @@ namespace DaldeNor
             }
             finally
             {
-                (provider as IDisposable)?.Dispose();
+                // The listings moved the provider's current folder; the panel goes back to its own.
+                await panel.NavigateToAsync(root, provider, null, true);
             }
             CyberMessageBox.Show(this, found.Count == 0 ? "Nic nenalezeno." : string.Join("\n", found), $"Nalezeno v {root}: {found.Count}", CyberDialogType.Info);
         }
