@@ -75,6 +75,7 @@ namespace DaldeNor
             string leftDirectory = LeftPanel.CurrentProvider.CurrentDirectory, rightDirectory = RightPanel.CurrentProvider.CurrentDirectory;
             var dialog = new TransferProgressDialog(cts, title) { Owner = this };
             dialog.Show();
+            _operationRunning = true;
             try
             {
                 await work(dialog, cts.Token);
@@ -86,6 +87,7 @@ namespace DaldeNor
             }
             finally
             {
+                _operationRunning = false;
                 dialog.Close();
                 // Listing folders during the work moves a provider's current folder, so each
                 // panel reloads the folder it showed before.

@@ -20,6 +20,7 @@ namespace DaldeNor
     {
         private FilePanelControl _activePanel;
         private TerminalWindow? _terminalWindow;
+        private bool _operationRunning;
 
         private FilePanelControl LeftPanel => Panels.LeftPanel;
         private FilePanelControl RightPanel => Panels.RightPanel;
@@ -54,7 +55,8 @@ namespace DaldeNor
             };
             Activated += async (s, e) =>
             {
-                if (!SettingsManager.Instance.Current.AutoRefreshOnWindowActivated || !IsLoaded) return;
+                // Not while an operation works on the panels' providers.
+                if (!SettingsManager.Instance.Current.AutoRefreshOnWindowActivated || !IsLoaded || _operationRunning) return;
                 await LeftPanel.RefreshAsync(true);
                 await RightPanel.RefreshAsync(true);
             };
