@@ -24,8 +24,10 @@ trap cleanup EXIT
 
 free_port() { /usr/bin/python3 -c 'import socket; s=socket.socket(); s.bind(("127.0.0.1",0)); print(s.getsockname()[1])'; }
 
+# .NET gives no application data folder unless it exists.
 export XDG_CONFIG_HOME="$work/config"
 export XDG_DATA_HOME="$work/data"
+mkdir -p "$XDG_CONFIG_HOME" "$XDG_DATA_HOME"
 
 # FTP server
 mkdir -p "$work/ftp"

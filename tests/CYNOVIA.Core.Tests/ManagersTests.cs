@@ -31,6 +31,7 @@ namespace CYNOVIA.Core.Tests
         [Fact]
         public void SettingsAndLastSessionAreKeptOnDisk()
         {
+            var shared = SettingsManager.Instance;
             var manager = new SettingsManager();
             Assert.Equal(("cs", "Dark", "Cyan", 12, 30, 15, "zip", "Optimal"),
                 (manager.Current.Language, manager.Current.ThemeMode, manager.Current.ThemeAccent, manager.Current.FontSize,
@@ -44,7 +45,7 @@ namespace CYNOVIA.Core.Tests
                 var saved = new SettingsManager().Current;
                 Assert.Equal(("de", "D:\\work", "Right"), (saved.Language, saved.LastRightPanel!.Tabs[0].Path, saved.LastActiveSide));
             }
-            finally { SettingsManager.Instance.Save(); }
+            finally { shared.Save(); }
         }
 
         [Fact]

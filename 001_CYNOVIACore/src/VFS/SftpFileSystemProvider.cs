@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -77,7 +78,11 @@ namespace CYNOVIA.Core.VFS
             SourceType = FileSystemType.Sftp,
             FileTypeDescription = f.IsDirectory ? "Folder" : "SFTP File",
             IconKey = f.IsDirectory ? "folder" : "file",
-            Permissions = f.Attributes.ToString()
+            Permissions = (f.IsDirectory ? "d" : "-") + string.Concat(new[]
+            {
+                f.OwnerCanRead, f.OwnerCanWrite, f.OwnerCanExecute, f.GroupCanRead, f.GroupCanWrite, f.GroupCanExecute,
+                f.OthersCanRead, f.OthersCanWrite, f.OthersCanExecute
+            }.Select((allowed, i) => allowed ? "rwx"[i % 3] : '-'))
         };
 
         public async Task<List<FileSystemItem>> GetItemsAsync(string path, CancellationToken ct = default)
