@@ -1,5 +1,6 @@
 using System.Text;
 using CYNOVIA.Core.Models;
+using CYNOVIA.Core.Services;
 using CYNOVIA.Core.VFS;
 using DiscUtils.Iso9660;
 using Xunit;
@@ -66,6 +67,14 @@ namespace CYNOVIA.Core.Tests
 
             ((IDisposable)provider).Dispose();
             Assert.Contains(await provider.GetItemsAsync(root), i => i.Name == "sub");
+            var settings = SettingsManager.Instance.Current;
+            settings.AutoReconnect = false;
+            try
+            {
+                ((IDisposable)provider).Dispose();
+                await Assert.ThrowsAsync<IOException>(() => provider.GetItemsAsync(root));
+            }
+            finally { settings.AutoReconnect = true; }
 
             await provider.DeleteDirectoryAsync(root + "/sub");
             Assert.DoesNotContain(await provider.GetItemsAsync(root), i => i.Name == "sub");
