@@ -70,7 +70,7 @@ namespace CYNOVIA.Core.VFS
         private static FileSystemItem ToItem(ISftpFile f, string dir) => new FileSystemItem
         {
             Name = f.Name,
-            FullPath = FtpFileSystemProvider.CombineRemotePath(dir, f.Name),
+            FullPath = VfsManager.CombineRemotePath(dir, f.Name),
             Extension = f.IsDirectory ? "" : Path.GetExtension(f.Name),
             Size = f.IsDirectory ? 0 : f.Length,
             IsDirectory = f.IsDirectory,
@@ -104,7 +104,7 @@ namespace CYNOVIA.Core.VFS
             path = FtpFileSystemProvider.NormalizeRemotePath(path);
             await EnsureConnectionAliveAsync(ct);
             if (!await _client.ExistsAsync(path, ct)) return null;
-            return ToItem(await _client.GetAsync(path, ct), FtpFileSystemProvider.ParentRemotePath(path));
+            return ToItem(await _client.GetAsync(path, ct), VfsManager.GetRemoteParentDir(path));
         }
 
         public async Task<Stream> OpenReadAsync(string path, CancellationToken ct = default)

@@ -1037,7 +1037,7 @@ namespace CYNOVIA.Core.VFS
         }
 
         /// <summary>Combines a remote directory path with a relative entry path using forward slashes.</summary>
-        private static string CombineRemotePath(string dir, string relativePath)
+        internal static string CombineRemotePath(string dir, string relativePath)
         {
             // Unlike CombineTargetPath, an empty dir is not replaced by "/". A result like
             // "/a.txt" comes from "/" trimming to "".
@@ -1047,7 +1047,7 @@ namespace CYNOVIA.Core.VFS
         }
 
         /// <summary>Returns the parent directory of a remote path using forward slashes.</summary>
-        private static string GetRemoteParentDir(string remotePath)
+        internal static string GetRemoteParentDir(string remotePath)
         {
             int last = remotePath.LastIndexOf('/');
             // A slash at index 0 or none at all gives "/", so "/a.txt" has the root "/" as its

@@ -87,9 +87,8 @@ namespace DaldeNor.Dialogs
         /// <summary>
         /// A null owner falls back to the visible main window, or none at start.
         /// </summary>
-        public static int Ask(Window? owner, string message, string title, CyberDialogType type, params string[] answers)
+        private static int Open(Window? owner, CyberDialogWindow dialog)
         {
-            var dialog = new CyberDialogWindow(message, title, type, CyberDialogButtons.Ok, answers);
             owner ??= Application.Current?.MainWindow;
             if (owner != null && owner.IsVisible) dialog.Owner = owner;
             else dialog.WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -97,8 +96,13 @@ namespace DaldeNor.Dialogs
             return dialog.ChosenIndex;
         }
 
-        public static void Show(Window? owner, string message, string title, CyberDialogType type) => Ask(owner, message, title, type, "OK");
+        public static int Ask(Window? owner, string message, string title, CyberDialogType type, params string[] answers) =>
+            Open(owner, new CyberDialogWindow(message, title, type, CyberDialogButtons.Ok, answers));
 
-        public static bool Confirm(Window? owner, string message, string title, CyberDialogType type) => Ask(owner, message, title, type, "Ano", "Ne") == 0;
+        public static void Show(Window? owner, string message, string title, CyberDialogType type) =>
+            Open(owner, new CyberDialogWindow(message, title, type, CyberDialogButtons.Ok));
+
+        public static bool Confirm(Window? owner, string message, string title, CyberDialogType type) =>
+            Open(owner, new CyberDialogWindow(message, title, type, CyberDialogButtons.YesNo)) == 0;
     }
 }
