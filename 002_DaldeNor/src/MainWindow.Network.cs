@@ -44,15 +44,16 @@ namespace DaldeNor
         private async void OpenSshForActiveTab(TerminalControl terminal)
         {
             if (ActivePanel.CurrentProvider is not SftpFileSystemProvider sftp || terminal.SshService?.IsConnected == true) return;
-            var service = new SshTerminalService(sftp.Profile);
+            SshTerminalService? service = null;
             try
             {
+                service = new SshTerminalService(sftp.Profile);
                 await service.ConnectAsync();
                 terminal.SetSshService(service);
             }
             catch (Exception ex)
             {
-                service.Dispose();
+                service?.Dispose();
                 terminal.AppendOutput($"[SSH] Nelze se připojit k {sftp.Profile.Host}: {ex.Message}\nPokračuje místní konzole.\n");
             }
         }

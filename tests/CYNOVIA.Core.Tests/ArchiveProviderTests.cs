@@ -67,6 +67,35 @@ namespace CYNOVIA.Core.Tests
         }
 
         [Fact]
+        public async Task TarGzIsBrowsedAndKeepsItsEntriesWhenAddedTo()
+        {
+            using var dir = new TempDir();
+            dir.File("src/tree/inner/c.txt", "gamma");
+            string tgz = Path.Combine(dir.Path, "p.tar.gz");
+            await ArchiveFileSystemProvider.CreateTarArchiveAsync(tgz, new[] { Path.Combine(dir.Path, "src", "tree"), dir.File("src/one.txt", "one") });
+            var archive = (ArchiveFileSystemProvider)VfsManager.CreateProvider(tgz + "#");
+
+            Assert.Equal(new[] { "one.txt", "tree" }, await Names(archive, tgz + "#"));
+            Assert.Equal(new[] { "c.txt" }, await Names(archive, tgz + "#tree/inner"));
+            Assert.Equal("gamma", await ReadEntry(archive, tgz + "#tree/inner/c.txt"));
+            Assert.Equal(new[] { "inner" }, await Names(archive, tgz + "#tree"));
+
+            dir.File("add/folder/f.txt", "folder file");
+            dir.File("add/n.txt", "new");
+            var local = new LocalFileSystemProvider();
+            int confirmations = 0;
+            foreach (var item in (await local.GetItemsAsync(Path.Combine(dir.Path, "add"))).Where(i => !i.IsParentLink))
+                await VfsManager.TransferItemAsync(local, item, archive, tgz + "#tree", onConfirm: (_, _) => { confirmations++; return Task.FromResult(true); });
+
+            Assert.Equal(2, confirmations);
+            Assert.Equal(new[] { "one.txt", "tree" }, await Names(archive, tgz + "#"));
+            Assert.Equal(new[] { "folder", "inner", "n.txt" }, await Names(archive, tgz + "#tree"));
+            Assert.Equal("gamma", await ReadEntry(archive, tgz + "#tree/inner/c.txt"));
+            Assert.Equal("folder file", await ReadEntry(archive, tgz + "#tree/folder/f.txt"));
+            Assert.Equal("new", await ReadEntry(archive, tgz + "#tree/n.txt"));
+        }
+
+        [Fact]
         public async Task PackedArchivesExtractBack()
         {
             using var dir = new TempDir();

@@ -72,15 +72,13 @@ namespace CYNOVIA.Core.Tests
             Assert.Contains(Path.Combine(dir.Path, "id_klic"), files);
             Assert.EndsWith(" jan@stroj", result.OpenSshPublicKey);
 
-            string key = Path.Combine(dir.Path, "plain_key");
-            File.WriteAllText(key, result.OpenSshPrivateKey);
+            // The exported files themselves, as the user hands them to the SSH tools.
+            string key = Path.Combine(dir.Path, "id_klic");
             File.SetUnixFileMode(key, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             string typeAndKey = string.Join(' ', result.OpenSshPublicKey.Split(' ').Take(2));
             Assert.StartsWith(typeAndKey, Run("ssh-keygen", $"-y -f {key}"));
-
-            string ppk = Path.Combine(dir.Path, "plain.ppk");
-            File.WriteAllText(ppk, result.PuttyPrivateKey);
-            Assert.StartsWith(typeAndKey, Run("puttygen", $"{ppk} -O public-openssh -o /dev/stdout"));
+            Run("ssh-keygen", $"-l -f {Path.Combine(dir.Path, "klic.pub")}");
+            Assert.StartsWith(typeAndKey, Run("puttygen", $"{Path.Combine(dir.Path, "klic.ppk")} -O public-openssh -o /dev/stdout"));
         }
     }
 

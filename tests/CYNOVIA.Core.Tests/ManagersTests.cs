@@ -67,7 +67,7 @@ namespace CYNOVIA.Core.Tests
         public void TotalCommanderSettingsAndConnectionsImport()
         {
             using var dir = new TempDir();
-            string wincmd = dir.File("wincmd.ini", "[Configuration]\nShowHiddenSystem=1\nEditor=\"C:\\Tools\\edit.exe\"\nLanguageIni=WCMD_DEU.LNG\n");
+            string wincmd = dir.File("wincmd.ini", "[Configuration]\nShowHiddenSystem=1\nEditor=\"C:\\Tools\\edit.exe\" -multiInst\nLanguageIni=WCMD_DEU.LNG\n");
             var settings = new AppSettings();
             var (returned, success, message) = TotalCommanderImporter.ImportGeneralSettings(wincmd, settings);
             Assert.True(success, message);

@@ -82,6 +82,40 @@ namespace CYNOVIA.Core.Tests
             ((IDisposable)provider).Dispose();
         }
 
+        [Fact]
+        public async Task FtpReadAndDisposeEndOnAOneThreadContext()
+        {
+            var provider = Connect("ftp", out var profile);
+            string root = TestServers.NewRemoteDir(profile);
+            await provider.CreateDirectoryAsync(root);
+
+            string? text = null;
+            Assert.True(OneThreadContext.Run(async () =>
+            {
+                using (var writer = new StreamWriter(await provider.OpenWriteAsync(root + "/a.txt")))
+                    await writer.WriteAsync("ui");
+                using (var reader = new StreamReader(await provider.OpenReadAsync(root + "/a.txt")))
+                    text = await reader.ReadToEndAsync();
+                ((IDisposable)provider).Dispose();
+            }, TimeSpan.FromSeconds(20)));
+            Assert.Equal("ui", text);
+        }
+
+        [Fact]
+        public async Task BadKeyFileOrEncodingFailsTheConnectionNotTheProvider()
+        {
+            var sftp = TestServers.Sftp();
+            sftp.PrivateKeyPath = Path.Combine(Path.GetTempPath(), "missing_" + Guid.NewGuid().ToString("N"));
+            var provider = VfsManager.CreateProvider("sftp://" + sftp.Host, sftp);
+            var error = await Assert.ThrowsAsync<FileNotFoundException>(() => provider.GetItemsAsync("/"));
+            Assert.Contains(sftp.PrivateKeyPath, error.Message);
+
+            var ftp = TestServers.Ftp();
+            ftp.EncodingName = "no-such-encoding";
+            provider = VfsManager.CreateProvider("ftp://" + ftp.Host, ftp);
+            await Assert.ThrowsAsync<ArgumentException>(() => provider.GetItemsAsync("/"));
+        }
+
         /// <summary>An image with readme.txt and docs/guide.txt.</summary>
         public static string BuildIso(TempDir dir)
         {

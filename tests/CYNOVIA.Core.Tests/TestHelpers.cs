@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -71,5 +72,37 @@ namespace CYNOVIA.Core.Tests
         /// <summary>A fresh folder on the server: below the FTP root, or below the SFTP test folder.</summary>
         public static string NewRemoteDir(ConnectionProfile profile) =>
             (profile.Protocol == FileSystemType.Ftp ? "" : profile.InitialRemotePath) + "/t" + Guid.NewGuid().ToString("N")[..8];
+    }
+}
+
+namespace CYNOVIA.Core.Tests
+{
+    /// <summary>
+    /// A synchronization context that runs every continuation on its one thread, as WPF's
+    /// dispatcher does, so a synchronous wait on that thread for async work hangs as in the app.
+    /// </summary>
+    public sealed class OneThreadContext : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback, object?)> _queue = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        /// <summary>Runs the work on a new thread with this context; false when it did not end in time.</summary>
+        public static bool Run(Func<Task> work, TimeSpan limit)
+        {
+            var context = new OneThreadContext();
+            Task? task = null;
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(context);
+                task = work();
+                task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
+                foreach (var (d, state) in context._queue.GetConsumingEnumerable()) d(state);
+            }) { IsBackground = true };
+            thread.Start();
+            if (!thread.Join(limit)) return false;
+            task!.GetAwaiter().GetResult();
+            return true;
+        }
     }
 }

@@ -69,13 +69,11 @@ namespace CYNOVIA.Core.Services
             if (!string.IsNullOrEmpty(CertPem))
             {
                 string crtPath = Path.Combine(targetDirectory, sanitize + ".crt");
-                // Encoding.UTF8 emits a byte order mark, so the .crt, .pem, .key and SSH text
-                // files all begin with one.
-                await File.WriteAllTextAsync(crtPath, CertPem, Encoding.UTF8);
+                await File.WriteAllTextAsync(crtPath, CertPem);
                 exported.Add(crtPath);
 
                 string pemPath = Path.Combine(targetDirectory, sanitize + ".pem");
-                await File.WriteAllTextAsync(pemPath, CertPem, Encoding.UTF8);
+                await File.WriteAllTextAsync(pemPath, CertPem);
                 exported.Add(pemPath);
             }
 
@@ -91,7 +89,7 @@ namespace CYNOVIA.Core.Services
             if (!string.IsNullOrEmpty(PrivateKeyPem))
             {
                 string keyPath = Path.Combine(targetDirectory, sanitize + ".key");
-                await File.WriteAllTextAsync(keyPath, PrivateKeyPem, Encoding.UTF8);
+                await File.WriteAllTextAsync(keyPath, PrivateKeyPem);
                 exported.Add(keyPath);
             }
 
@@ -99,12 +97,12 @@ namespace CYNOVIA.Core.Services
             if (!string.IsNullOrEmpty(OpenSshPublicKey))
             {
                 string pubPath = Path.Combine(targetDirectory, sanitize + ".pub");
-                await File.WriteAllTextAsync(pubPath, OpenSshPublicKey, Encoding.UTF8);
+                await File.WriteAllTextAsync(pubPath, OpenSshPublicKey);
                 exported.Add(pubPath);
 
                 // authorized_keys format
                 string authorizedKeysPath = Path.Combine(targetDirectory, "authorized_keys");
-                await File.WriteAllTextAsync(authorizedKeysPath, OpenSshPublicKey, Encoding.UTF8);
+                await File.WriteAllTextAsync(authorizedKeysPath, OpenSshPublicKey);
                 exported.Add(authorizedKeysPath);
             }
 
@@ -113,14 +111,14 @@ namespace CYNOVIA.Core.Services
                 // The name has the form "id_" plus the base name and has no extension. For
                 // example, "mail" gives "id_mail".
                 string idRsaPath = Path.Combine(targetDirectory, "id_" + sanitize);
-                await File.WriteAllTextAsync(idRsaPath, OpenSshPrivateKey, Encoding.UTF8);
+                await File.WriteAllTextAsync(idRsaPath, OpenSshPrivateKey);
                 exported.Add(idRsaPath);
             }
 
             if (!string.IsNullOrEmpty(PuttyPrivateKey))
             {
                 string ppkPath = Path.Combine(targetDirectory, sanitize + ".ppk");
-                await File.WriteAllTextAsync(ppkPath, PuttyPrivateKey, Encoding.UTF8);
+                await File.WriteAllTextAsync(ppkPath, PuttyPrivateKey);
                 exported.Add(ppkPath);
             }
 
@@ -172,7 +170,7 @@ namespace CYNOVIA.Core.Services
             readme.AppendLine("=======================================================================");
 
             string readmePath = Path.Combine(targetDirectory, "README_INFO.txt");
-            await File.WriteAllTextAsync(readmePath, readme.ToString(), Encoding.UTF8);
+            await File.WriteAllTextAsync(readmePath, readme.ToString());
             // The readme is always written and always comes last, so the returned list is never
             // empty.
             exported.Add(readmePath);

@@ -23,9 +23,9 @@ namespace CYNOVIA.Core.Services
 
     public class LicenseManager
     {
-        public static LicenseManager Instance { get; } = new LicenseManager();
-
         private static readonly string AppDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DaldeNor");
+
+        public static LicenseManager Instance { get; } = new LicenseManager();
         
         public static string? OverrideLicenseFilePath { get; set; }
         private static string LicenseFilePath => OverrideLicenseFilePath ?? Path.Combine(AppDataDir, "license.json");

@@ -68,7 +68,7 @@ namespace CYNOVIA.Core.Services
             string? editor = Get(ini, "Configuration", "Editor");
             if (!string.IsNullOrWhiteSpace(editor))
             {
-                settings.DefaultExternalEditor = Environment.ExpandEnvironmentVariables(editor.Trim('"'));
+                settings.DefaultExternalEditor = Environment.ExpandEnvironmentVariables(editor.StartsWith('"') ? editor.Split('"')[1] : editor);
                 taken.Add("externí editor");
             }
             string? language = Get(ini, "Configuration", "LanguageIni");

@@ -64,6 +64,7 @@ namespace CYNOVIA.Core.VFS
                 _archiveStream = File.Open(ArchiveFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 
                 string ext = GetNormalizedExtension(ArchiveFilePath);
+                if (ext == ".tgz") _archiveStream = GunzipToMemory(_archiveStream);
                 // The handler is picked only by extension, not by file content. Any unlisted
                 // extension that IsArchiveFile accepts, such as ".bz2" or ".cab", is opened with
                 // the zip handler.
@@ -72,8 +73,8 @@ namespace CYNOVIA.Core.VFS
                     ".zip" => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(_archiveStream, null),
                     ".rar" => SharpCompress.Archives.Rar.RarArchive.OpenArchive(_archiveStream, null),
                     ".7z" => SharpCompress.Archives.SevenZip.SevenZipArchive.OpenArchive(_archiveStream, null),
-                    ".tar" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(_archiveStream, null),
-                    ".gz" or ".tgz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(_archiveStream, null),
+                    ".tar" or ".tgz" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(_archiveStream, null),
+                    ".gz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(_archiveStream, null),
                     _ => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(_archiveStream, null) // Default fallback to ZIP handler
                 };
             }
@@ -124,13 +125,23 @@ namespace CYNOVIA.Core.VFS
 
         private static string GetNormalizedExtension(string path)
         {
-            // Compound tar suffixes map to their outer compression extension. "a.tar.gz" gives
-            // ".gz" and is opened with the GZip handler, while "a.tgz" falls through to
-            // Path.GetExtension and gives ".tgz".
-            if (path.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase)) return ".gz";
+            // Compound tar suffixes map to their outer compression extension, except "a.tar.gz",
+            // which gives ".tgz" like "a.tgz": both are opened as the tar inside the gzip.
+            if (path.EndsWith(".tar.gz", StringComparison.OrdinalIgnoreCase)) return ".tgz";
             if (path.EndsWith(".tar.bz2", StringComparison.OrdinalIgnoreCase)) return ".bz2";
             if (path.EndsWith(".tar.xz", StringComparison.OrdinalIgnoreCase)) return ".xz";
             return Path.GetExtension(path).ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Decompresses a tar.gz into memory and closes the file, so the tar inside can be opened.
+        /// </summary>
+        private static Stream GunzipToMemory(Stream gzipFile)
+        {
+            var tar = new MemoryStream();
+            using (var gz = new GZipStream(gzipFile, CompressionMode.Decompress)) gz.CopyTo(tar);
+            tar.Position = 0;
+            return tar;
         }
 
         private string NormalizeInternalPath(string? path)
@@ -762,15 +773,15 @@ namespace CYNOVIA.Core.VFS
 
         private void ExtractArchiveToTmpForRepack(string tmpDir, HashSet<string>? entriesToDelete, IProgress<OperationProgress>? progress, CancellationToken ct)
         {
-            using var fs = File.OpenRead(ArchiveFilePath);
             string ext = GetNormalizedExtension(ArchiveFilePath);
+            using var fs = ext == ".tgz" ? GunzipToMemory(File.OpenRead(ArchiveFilePath)) : File.OpenRead(ArchiveFilePath);
             IArchive archive = ext switch
             {
                 ".zip" => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(fs, null),
                 ".rar" => SharpCompress.Archives.Rar.RarArchive.OpenArchive(fs, null),
                 ".7z" => SharpCompress.Archives.SevenZip.SevenZipArchive.OpenArchive(fs, null),
-                ".tar" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(fs, null),
-                ".gz" or ".tgz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(fs, null),
+                ".tar" or ".tgz" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(fs, null),
+                ".gz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(fs, null),
                 _ => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(fs, null)
             };
 

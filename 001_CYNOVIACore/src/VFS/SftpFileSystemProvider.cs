@@ -22,17 +22,24 @@ namespace CYNOVIA.Core.VFS
         public FileSystemType ProviderType => FileSystemType.Sftp;
         public string CurrentDirectory { get; private set; }
 
-        private readonly SftpClient _client;
+        // Built on first use, so a missing key file or an unknown encoding fails the connection,
+        // not the provider's creation; a failed build is tried again on the next use.
+        private readonly Lazy<SftpClient> _lazyClient;
+        private SftpClient _client => _lazyClient.Value;
         private bool _wasConnected;
 
         public SftpFileSystemProvider(ConnectionProfile profile)
         {
             Profile = profile;
             CurrentDirectory = FtpFileSystemProvider.NormalizeRemotePath(profile.InitialRemotePath);
-            _client = new SftpClient(CreateConnectionInfo(profile));
-            var s = SettingsManager.Instance.Current;
-            _client.OperationTimeout = TimeSpan.FromSeconds(s.NetworkTimeoutSeconds);
-            if (s.NetworkKeepAliveSeconds > 0) _client.KeepAliveInterval = TimeSpan.FromSeconds(s.NetworkKeepAliveSeconds);
+            _lazyClient = new Lazy<SftpClient>(() =>
+            {
+                var client = new SftpClient(CreateConnectionInfo(profile));
+                var s = SettingsManager.Instance.Current;
+                client.OperationTimeout = TimeSpan.FromSeconds(s.NetworkTimeoutSeconds);
+                if (s.NetworkKeepAliveSeconds > 0) client.KeepAliveInterval = TimeSpan.FromSeconds(s.NetworkKeepAliveSeconds);
+                return client;
+            }, LazyThreadSafetyMode.PublicationOnly);
         }
 
         /// <summary>
@@ -181,7 +188,7 @@ namespace CYNOVIA.Core.VFS
 
         public void Dispose()
         {
-            try { _client.Disconnect(); } catch { }
+            if (_lazyClient.IsValueCreated) try { _client.Disconnect(); } catch { }
         }
     }
 }
