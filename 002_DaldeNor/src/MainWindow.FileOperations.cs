@@ -67,7 +67,9 @@ namespace DaldeNor
 
         /// <summary>
         /// Runs one operation under its own progress dialog; its Cancel button ends the work, and
-        /// both panels are reloaded afterwards.
+        /// both panels are reloaded afterwards. The operation flag, which holds off the refresh on
+        /// activation, stays set until the reload is done; an operation that asks first sets it
+        /// before its question.
         /// </summary>
         private async Task RunWithProgressAsync(string title, Func<TransferProgressDialog, CancellationToken, Task> work)
         {
@@ -87,12 +89,12 @@ namespace DaldeNor
             }
             finally
             {
-                _operationRunning = false;
                 dialog.Close();
                 // Listing folders during the work moves a provider's current folder, so each
                 // panel reloads the folder it showed before.
                 await LeftPanel.NavigateToAsync(leftDirectory, LeftPanel.CurrentProvider, null, true);
                 await RightPanel.NavigateToAsync(rightDirectory, RightPanel.CurrentProvider, null, true);
+                _operationRunning = false;
             }
         }
 
@@ -164,8 +166,12 @@ namespace DaldeNor
             bool toRecycleBin = !permanent && provider.ProviderType == FileSystemType.Local && SettingsManager.Instance.Current.DeleteToRecycleBin;
             string title = LocalizationManager.GetString(permanent ? "Menu_PermanentDelete" : "Menu_Delete", "Smazat");
             string list = string.Join("\n", items.Take(10).Select(i => i.Name)) + (items.Count > 10 ? $"\n... a dalších {items.Count - 10}" : "");
+            _operationRunning = true;
             if (!CyberMessageBox.Confirm(this, $"{(toRecycleBin ? "Přesunout do koše" : "Trvale smazat")} {items.Count} položek?\n\n{list}", title, CyberDialogType.Warning))
+            {
+                _operationRunning = false;
                 return Task.CompletedTask;
+            }
             var errors = new ErrorActionContext();
             return RunWithProgressAsync(title, async (dialog, ct) =>
             {
@@ -251,7 +257,12 @@ namespace DaldeNor
             bool tar = SettingsManager.Instance.Current.DefaultArchiveFormat.Equals("tar.gz", StringComparison.OrdinalIgnoreCase);
             string baseName = items.Count == 1 ? Path.GetFileNameWithoutExtension(items[0].Name) : Path.GetFileName(ActivePanel.CurrentProvider.CurrentDirectory.TrimEnd('\\', '/'));
             var input = new InputDialog(LocalizationManager.GetString("Menu_Pack", "Zabalit"), "Název archivu:", (string.IsNullOrEmpty(baseName) ? "archiv" : baseName) + (tar ? ".tar.gz" : ".zip")) { Owner = this };
-            if (input.ShowDialog() != true || string.IsNullOrWhiteSpace(input.InputText)) return Task.CompletedTask;
+            _operationRunning = true;
+            if (input.ShowDialog() != true || string.IsNullOrWhiteSpace(input.InputText))
+            {
+                _operationRunning = false;
+                return Task.CompletedTask;
+            }
             string archivePath = Path.Combine(OtherPanel.CurrentProvider.CurrentDirectory, input.InputText.Trim());
             var paths = items.Select(i => i.FullPath).ToList();
             return RunWithProgressAsync(LocalizationManager.GetString("Menu_Pack", "Zabalit"), (dialog, ct) => tar
@@ -294,17 +305,21 @@ namespace DaldeNor
             {
                 while (folders.Count > 0)
                 {
-                    foreach (var item in await provider.GetItemsAsync(folders.Dequeue()))
+                    // A folder that cannot be listed is reported and the walk goes on.
+                    try
                     {
-                        if (item.IsParentLink) continue;
-                        if (masks.Any(m => m.IsMatch(item.Name))) found.Add(item.FullPath);
-                        if (item.IsDirectory) folders.Enqueue(item.FullPath);
+                        foreach (var item in await provider.GetItemsAsync(folders.Dequeue()))
+                        {
+                            if (item.IsParentLink) continue;
+                            if (masks.Any(m => m.IsMatch(item.Name))) found.Add(item.FullPath);
+                            if (item.IsDirectory) folders.Enqueue(item.FullPath);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        found.Add("[Chyba]: " + ex.Message);
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                found.Add("[Chyba]: " + ex.Message);
             }
             finally
             {

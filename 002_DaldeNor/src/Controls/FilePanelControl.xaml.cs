@@ -337,8 +337,9 @@ namespace DaldeNor.Controls
         }
 
         /// <summary>
-        /// Closing disposes that tab's provider. If the active index now points past the end, it
-        /// moves to the new last tab, which is then reloaded.
+        /// Closing disposes that tab's provider. Closing a tab before the active one moves the
+        /// active index down with it; if the index now points past the end, it moves to the new
+        /// last tab. The active tab is then reloaded.
         /// </summary>
         private void CloseTab(int index)
         {
@@ -347,6 +348,7 @@ namespace DaldeNor.Controls
                 var tab = _tabs[index];
                 try { (tab.Provider as IDisposable)?.Dispose(); } catch { }
                 _tabs.RemoveAt(index);
+                if (index < _activeTabIndex) _activeTabIndex--;
                 if (_activeTabIndex >= _tabs.Count)
                 {
                     _activeTabIndex = _tabs.Count - 1;
@@ -767,6 +769,7 @@ namespace DaldeNor.Controls
                 }
 
                 // Success! Now apply to grid
+                var replacedProvider = this.CurrentProvider;
                 this.CurrentProvider = targetProvider;
                 _allItems = fetchedItems;
                 // The displayed path comes from the provider's resolved directory, not from the
@@ -856,6 +859,10 @@ namespace DaldeNor.Controls
                         RenderTabs();
                     }
                 }
+
+                // An archive or ISO provider left behind holds its file open until disposed.
+                if (replacedProvider != targetProvider && replacedProvider is ArchiveFileSystemProvider or IsoFileSystemProvider && !_tabs.Any(t => t.Provider == replacedProvider))
+                    ((IDisposable)replacedProvider).Dispose();
 
                 // Reapply current in-memory sort order to the newly loaded items directly (avoids double layout flicker)
                 SortItems(_lastSortColumn, _sortAscending);
@@ -1518,8 +1525,9 @@ namespace DaldeNor.Controls
         public event Action? QuickInfoRequested;
 
         /// <summary>
-        /// The Preview handler catches Tab and the numeric-keypad group keys before the ListView
-        /// uses them for focus or text search. KeyDown repeats the same keys as a fallback.
+        /// The Preview handler catches Tab, Space and the numeric-keypad group keys before the
+        /// ListView uses them for focus, selection or text search. KeyDown repeats the same keys
+        /// as a fallback.
         /// </summary>
         private void FileList_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -1563,6 +1571,12 @@ namespace DaldeNor.Controls
                     e.Handled = true;
                     InvertSelection();
                     InvertSelectionRequested?.Invoke();
+                    return;
+                }
+                else if (key == Key.Space)
+                {
+                    e.Handled = true;
+                    ToggleMarkCurrentItemAndAdvance();
                     return;
                 }
             }

@@ -157,6 +157,7 @@ namespace DaldeNor.Controls
 
         public void SetSshService(SshTerminalService service)
         {
+            bool alreadyHeld = ReferenceEquals(_sshService, service);
             _sshService = service;
             if (_sshService != null)
             {
@@ -164,9 +165,8 @@ namespace DaldeNor.Controls
                 TxtTerminalType.Text = $" [SSH: {_sshService.Profile.Username}@{_sshService.Profile.Host}{encStr}]";
                 TxtPrompt.Text = $"{_sshService.Profile.Username} >"; // Remote prompt unknown until output arrives
                 
-                // Each call adds another handler and none is removed, so calling this twice on the
-                // same service prints remote output twice.
-                _sshService.OutputReceived += (text) =>
+                // The service this terminal already holds (docking back) has its handler already.
+                if (!alreadyHeld) _sshService.OutputReceived += (text) =>
                 {
                     // Ensure UI thread safety
                     Dispatcher.Invoke(() => 

@@ -82,15 +82,19 @@ namespace DaldeNor.Dialogs
             // The file is loaded only after the window is shown, so the error dialog has a visible
             // owner.
             Loaded += async (s, e) => await LoadFileContentAsync();
-            // The Closing handler cannot await, so the save is waited on synchronously. The window
-            // closes whatever the outcome; SaveAsync reports its own errors.
-            Closing += (s, e) =>
+            // A save on close cancels this close, awaits the save and then closes the window
+            // whatever the outcome; SaveAsync reports its own errors.
+            Closing += async (s, e) =>
             {
                 if (!_isReadOnly && _isModified)
                 {
                     if (CyberMessageBox.Confirm(this, "Soubor byl upraven. Chcete jej před zavřením uložit?", "Uložit změny", CyberDialogType.Question))
                     {
-                        SaveAsync().GetAwaiter().GetResult();
+                        e.Cancel = true;
+                        await SaveAsync();
+                        _isModified = false;
+                        Close();
+                        return;
                     }
                 }
 
