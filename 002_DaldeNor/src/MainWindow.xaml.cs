@@ -8,6 +8,7 @@ using CYNOVIA.Core.Models;
 using CYNOVIA.Core.Services;
 using DaldeNor.Controls;
 using DaldeNor.Dialogs;
+using DaldeNor.Services;
 
 namespace DaldeNor
 {
@@ -59,6 +60,13 @@ namespace DaldeNor
                 if (!SettingsManager.Instance.Current.AutoRefreshOnWindowActivated || !IsLoaded || _operationRunning) return;
                 await LeftPanel.RefreshAsync(true);
                 await RightPanel.RefreshAsync(true);
+            };
+            // The theme's title bar colours reach this window once its handle exists; the start's
+            // ApplySettings ran before it did.
+            SourceInitialized += (s, e) =>
+            {
+                string mode = SettingsManager.Instance.Current.ThemeMode;
+                ThemeManager.ApplyWindowCaptionColor(this, string.Equals(mode, "Light", StringComparison.OrdinalIgnoreCase) || string.Equals(mode, "XP", StringComparison.OrdinalIgnoreCase));
             };
             Closing += MainWindow_Closing;
         }
