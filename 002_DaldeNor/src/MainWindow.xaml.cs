@@ -63,11 +63,7 @@ namespace DaldeNor
             };
             // The theme's title bar colours reach this window once its handle exists; the start's
             // ApplySettings ran before it did.
-            SourceInitialized += (s, e) =>
-            {
-                string mode = SettingsManager.Instance.Current.ThemeMode;
-                ThemeManager.ApplyWindowCaptionColor(this, string.Equals(mode, "Light", StringComparison.OrdinalIgnoreCase) || string.Equals(mode, "XP", StringComparison.OrdinalIgnoreCase));
-            };
+            SourceInitialized += (s, e) => ThemeManager.ApplyWindowCaptionColor(this, ThemeManager.HasLightCaption(SettingsManager.Instance.Current.ThemeMode));
             Closing += MainWindow_Closing;
         }
 

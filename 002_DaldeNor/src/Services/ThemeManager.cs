@@ -321,8 +321,14 @@ public static class ThemeManager
         res["FileListFontSize"] = (double)fontSize;
 
         // Update all Windows titlebar captions (caption color and text color)
-        UpdateAllWindowTitles(string.Equals(themeMode, "Light", StringComparison.OrdinalIgnoreCase) || string.Equals(themeMode, "XP", StringComparison.OrdinalIgnoreCase));
+        UpdateAllWindowTitles(HasLightCaption(themeMode));
     }
+
+    /// <summary>
+    /// Light and XP take light title bars; every other mode a dark one.
+    /// </summary>
+    public static bool HasLightCaption(string themeMode) =>
+        string.Equals(themeMode, "Light", StringComparison.OrdinalIgnoreCase) || string.Equals(themeMode, "XP", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// Only windows open right now are updated. A window opened later needs its own call to
