@@ -1,6 +1,7 @@
 using System.Formats.Tar;
 using CYNOVIA.Core.Services;
 using CYNOVIA.Core.VFS;
+using SharpCompress.Writers.SevenZip;
 using Xunit;
 
 namespace CYNOVIA.Core.Tests
@@ -64,6 +65,25 @@ namespace CYNOVIA.Core.Tests
 
             await archive.DeleteDirectoryAsync(tar + "#docs");
             Assert.Equal(new[] { "top.txt" }, await Names(archive, tar + "#"));
+        }
+
+        [Fact]
+        public async Task SevenZipOpensAgainAfterRepack()
+        {
+            using var dir = new TempDir();
+            string sevenZip = Path.Combine(dir.Path, "s.7z");
+            using (var fs = File.Create(sevenZip))
+            using (var writer = new SevenZipWriter(fs, new SevenZipWriterOptions()))
+                writer.Write("docs/a.txt", new MemoryStream("alpha"u8.ToArray()), null);
+            using var archive = new ArchiveFileSystemProvider(sevenZip);
+
+            Assert.Equal(new[] { "a.txt" }, await Names(archive, sevenZip + "#docs"));
+            await archive.AddFilesToArchiveAsync(new[] { (dir.File("n.txt", "new"), "docs/n.txt") });
+            Assert.Equal(new[] { "a.txt", "n.txt" }, await Names(archive, sevenZip + "#docs"));
+            Assert.Equal("alpha", await ReadEntry(archive, sevenZip + "#docs/a.txt"));
+
+            await archive.DeleteFileAsync(sevenZip + "#docs/a.txt");
+            Assert.Equal(new[] { "n.txt" }, await Names(archive, sevenZip + "#docs"));
         }
 
         [Fact]

@@ -20,12 +20,16 @@ namespace CYNOVIA.Core.Tests
             Assert.Equal("dir", inner.InternalPath);
             var iso = Assert.IsType<IsoFileSystemProvider>(VfsManager.CreateProvider(Path.Combine(dir.Path, "b.iso#")));
             Assert.Equal(Path.Combine(dir.Path, "b.iso"), iso.IsoFilePath);
+            Directory.CreateDirectory(Path.Combine(dir.Path, "C# projects"));
+            Assert.IsType<LocalFileSystemProvider>(VfsManager.CreateProvider(Path.Combine(dir.Path, "C# projects")));
 
             var ftp = Assert.IsType<FtpFileSystemProvider>(VfsManager.CreateProvider("ftps://joe:pw@example.test:2121/pub"));
             Assert.Equal(("example.test", 2121, "joe", "pw", "/pub", true),
                 (ftp.Profile.Host, ftp.Profile.Port, ftp.Profile.Username, ftp.Profile.Password, ftp.Profile.InitialRemotePath, ftp.Profile.UseEncryption));
             var sftp = Assert.IsType<SftpFileSystemProvider>(VfsManager.CreateProvider("sftp://ann@example.test/home"));
             Assert.Equal((22, "ann"), (sftp.Profile.Port, sftp.Profile.Username));
+            Assert.Equal("anonymous", Assert.IsType<FtpFileSystemProvider>(VfsManager.CreateProvider("ftp://example.test/pub")).Profile.Username);
+            Assert.Equal("root", Assert.IsType<SftpFileSystemProvider>(VfsManager.CreateProvider("sftp://example.test/home")).Profile.Username);
 
             var profile = TestServers.Ftp();
             Assert.Same(profile, Assert.IsType<FtpFileSystemProvider>(VfsManager.CreateProvider("/pub", profile)).Profile);

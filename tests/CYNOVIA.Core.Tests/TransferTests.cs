@@ -131,6 +131,43 @@ namespace CYNOVIA.Core.Tests
             Assert.Equal(1, prompts);
             Assert.Equal("XYZ3456789", File.ReadAllText(Path.Combine(dst, "big.txt")));
             Assert.Equal("new", File.ReadAllText(Path.Combine(dst, "other.txt")));
+
+            // A resumed copy that fails after writing and is retried writes its tail once.
+            File.WriteAllText(Path.Combine(dst, "big.txt"), "XYZ");
+            await VfsManager.TransferItemAsync(local, await Item(local, dir.Path + "/src", "big.txt"), local, dst,
+                progress: new FailOnce(), onOverwritePrompt: prompt, onErrorPrompt: (_, _, _) => Task.FromResult(ErrorActionDecision.Retry));
+            Assert.Equal("XYZ3456789", File.ReadAllText(Path.Combine(dst, "big.txt")));
+        }
+
+        /// <summary>The first progress report fails, as a dropped link would after the first chunk.</summary>
+        private sealed class FailOnce : IProgress<OperationProgress>
+        {
+            private bool _failed;
+            public void Report(OperationProgress value)
+            {
+                if (_failed) return;
+                _failed = true;
+                throw new IOException("link dropped");
+            }
+        }
+
+        [Fact]
+        public async Task FolderMoveKeepsFilesThatWereNotMoved()
+        {
+            using var dir = new TempDir();
+            var local = new LocalFileSystemProvider();
+            dir.File("src/tree/a.txt", "a");
+            dir.File("src/tree/b.txt", "new b");
+            dir.File("src/tree/.hidden", "h");
+            string dst = Path.GetDirectoryName(dir.File("dst/tree/b.txt", "old b"))!;
+
+            await VfsManager.TransferItemAsync(local, await Item(local, dir.Path + "/src", "tree"), local, Path.GetDirectoryName(dst)!, isMove: true,
+                onOverwritePrompt: (_, _, _) => Task.FromResult(FileOverwriteDecision.Skip));
+
+            Assert.Equal("a", File.ReadAllText(Path.Combine(dst, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(dir.Path, "src", "tree", "a.txt")));
+            Assert.Equal("new b", File.ReadAllText(Path.Combine(dir.Path, "src", "tree", "b.txt")));
+            Assert.Equal("h", File.ReadAllText(Path.Combine(dir.Path, "src", "tree", ".hidden")));
         }
 
         [Fact]

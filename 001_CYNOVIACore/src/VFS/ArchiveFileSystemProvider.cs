@@ -65,14 +65,14 @@ namespace CYNOVIA.Core.VFS
                 
                 string ext = GetNormalizedExtension(ArchiveFilePath);
                 if (ext == ".tgz") _archiveStream = GunzipToMemory(_archiveStream);
-                // The handler is picked only by extension, not by file content. Any unlisted
+                // The handler is picked by extension. Rar and 7z are told by their content,
+                // because a repack rewrites them as zip content under the same name. Any unlisted
                 // extension that IsArchiveFile accepts, such as ".bz2" or ".cab", is opened with
                 // the zip handler.
                 _archive = ext switch
                 {
                     ".zip" => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(_archiveStream, null),
-                    ".rar" => SharpCompress.Archives.Rar.RarArchive.OpenArchive(_archiveStream, null),
-                    ".7z" => SharpCompress.Archives.SevenZip.SevenZipArchive.OpenArchive(_archiveStream, null),
+                    ".rar" or ".7z" => ArchiveFactory.OpenArchive(_archiveStream, null),
                     ".tar" or ".tgz" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(_archiveStream, null),
                     ".gz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(_archiveStream, null),
                     _ => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(_archiveStream, null) // Default fallback to ZIP handler
@@ -236,21 +236,21 @@ namespace CYNOVIA.Core.VFS
             {
                 var items = new List<FileSystemItem>();
 
-                // Parse path
-                if (path.Contains("#"))
-                {
-                    var parts = path.Split('#', 2);
-                    // InternalPath is set before the lock is taken, so the provider's current
-                    // directory follows the most recent listing request.
-                    InternalPath = NormalizeInternalPath(parts[1]);
-                }
-                else
-                {
-                    InternalPath = "";
-                }
-
                 lock (_lock)
                 {
+                    // Parse path
+                    if (path.Contains("#"))
+                    {
+                        var parts = path.Split('#', 2);
+                        // InternalPath is set under the lock, so a listing running at the same
+                        // time cannot change it before this one has listed.
+                        InternalPath = NormalizeInternalPath(parts[1]);
+                    }
+                    else
+                    {
+                        InternalPath = "";
+                    }
+
                     EnsureArchiveOpen();
                     if (_archive == null) throw new InvalidOperationException("Could not open archive.");
 
@@ -778,8 +778,7 @@ namespace CYNOVIA.Core.VFS
             IArchive archive = ext switch
             {
                 ".zip" => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(fs, null),
-                ".rar" => SharpCompress.Archives.Rar.RarArchive.OpenArchive(fs, null),
-                ".7z" => SharpCompress.Archives.SevenZip.SevenZipArchive.OpenArchive(fs, null),
+                ".rar" or ".7z" => ArchiveFactory.OpenArchive(fs, null),
                 ".tar" or ".tgz" => SharpCompress.Archives.Tar.TarArchive.OpenArchive(fs, null),
                 ".gz" => SharpCompress.Archives.GZip.GZipArchive.OpenArchive(fs, null),
                 _ => SharpCompress.Archives.Zip.ZipArchive.OpenArchive(fs, null)
@@ -992,9 +991,10 @@ namespace CYNOVIA.Core.VFS
                     {
                         var di = new DirectoryInfo(path);
                         // Relative names keep the selected folder's own name. "C:\data\photos"
-                        // with parent "C:\data" (7 chars + 1) gives "photos/x.jpg". A drive root
-                        // has no parent, so its entries start below the root.
-                        int basePathLen = di.Parent != null ? di.Parent.FullName.Length + 1 : di.FullName.Length;
+                        // with parent "C:\data" (7 chars + 1) gives "photos/x.jpg", and "C:\photos"
+                        // with parent "C:\" (its separator counted once) too. A drive root has no
+                        // parent, so its entries start below the root.
+                        int basePathLen = di.Parent != null ? di.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1 : di.FullName.Length;
 
                         // A stack gives a depth-first walk, so folders are visited in reverse
                         // enumeration order.
@@ -1193,7 +1193,7 @@ namespace CYNOVIA.Core.VFS
                     else if (Directory.Exists(path))
                     {
                         var di = new DirectoryInfo(path);
-                        int basePathLen = di.Parent != null ? di.Parent.FullName.Length + 1 : di.FullName.Length;
+                        int basePathLen = di.Parent != null ? di.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1 : di.FullName.Length;
 
                         var queue = new Stack<DirectoryInfo>();
                         queue.Push(di);

@@ -48,8 +48,8 @@ namespace CYNOVIA.Core.VFS
                 }
 
                 var uri = new Uri(path);
-                var userInfo = uri.UserInfo.Split(':');
-                string username = userInfo.Length > 0 ? userInfo[0] : "anonymous";
+                var userInfo = uri.UserInfo.Split(':', 2);
+                string username = userInfo[0].Length > 0 ? userInfo[0] : "anonymous";
                 string password = userInfo.Length > 1 ? userInfo[1] : "";
 
                 var connectionProfile = new ConnectionProfile
@@ -75,10 +75,10 @@ namespace CYNOVIA.Core.VFS
                 }
 
                 var uri = new Uri(path);
-                // Same parsing rules as the FTP branch: a missing user gives "" not "root", and a
-                // ':' in the password cuts it off.
-                var userInfo = uri.UserInfo.Split(':');
-                string username = userInfo.Length > 0 ? userInfo[0] : "root";
+                // Same parsing rules as the FTP branch: a missing user gives "root", and the
+                // password is everything after the first ':'.
+                var userInfo = uri.UserInfo.Split(':', 2);
+                string username = userInfo[0].Length > 0 ? userInfo[0] : "root";
                 string password = userInfo.Length > 1 ? userInfo[1] : "";
 
                 var connectionProfile = new ConnectionProfile
@@ -96,7 +96,9 @@ namespace CYNOVIA.Core.VFS
 
             // Normalize path for local and archive handling
             string normalizedPath = LocalFileSystemProvider.NormalizeLocalPath(path);
-            
+            // An existing folder is local even when its name holds '#' or an archive extension.
+            if (Directory.Exists(normalizedPath)) return new LocalFileSystemProvider();
+
             // Check for ISO path format (SomeFile.iso#InternalFolder)
             if (normalizedPath.EndsWith(".iso", StringComparison.OrdinalIgnoreCase) ||
                 normalizedPath.Contains(".iso#", StringComparison.OrdinalIgnoreCase))
@@ -667,9 +669,11 @@ namespace CYNOVIA.Core.VFS
                             isMove, progress, ct, allowResume, conflictContext, onOverwritePrompt, errorContext, onErrorPrompt);
                 }
 
-                // The directory is deleted recursively after the loop, even if some files were
-                // skipped or ignored on error. For a move, those sources are lost.
-                if (isMove)
+                // A move deletes the folder only when nothing is left in it, so files that were
+                // skipped, ignored on error or not listed (hidden) stay with their folder.
+                if (isMove && !(sourceProvider.ProviderType == FileSystemType.Local
+                        ? Directory.EnumerateFileSystemEntries(sourceItem.FullPath).Any()
+                        : (await sourceProvider.GetItemsAsync(sourceItem.FullPath, ct)).Any(i => !i.IsParentLink)))
                     await sourceProvider.DeleteDirectoryAsync(sourceItem.FullPath, true, ct);
             }
             else
@@ -769,9 +773,12 @@ namespace CYNOVIA.Core.VFS
                         Stream outStream;
                         if (startOffset > 0 && targetProvider.ProviderType == FileSystemType.Local)
                         {
-                            // Append mode keeps the bytes already on disk; opening through the
-                            // provider would truncate them.
-                            outStream = new FileStream(targetFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite, 81920, true);
+                            // The bytes before the offset are kept and the file is cut back to
+                            // it, so a retry rewrites the tail instead of appending it again;
+                            // opening through the provider would truncate everything.
+                            outStream = new FileStream(targetFilePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 81920, true);
+                            outStream.SetLength(startOffset);
+                            outStream.Seek(startOffset, SeekOrigin.Begin);
                         }
                         else
                         {
@@ -938,8 +945,9 @@ namespace CYNOVIA.Core.VFS
             {
                 var dirInfo  = new DirectoryInfo(sourceItem.FullPath);
                 // The prefix length is the parent path plus a separator, so the folder's own name
-                // stays in each entry. Adding "C:\a\docs" yields "docs/x.txt".
-                var basePathLen = (dirInfo.Parent?.FullName.Length ?? dirInfo.FullName.Length - dirInfo.Name.Length - 1) + 1;
+                // stays in each entry. Adding "C:\a\docs" yields "docs/x.txt", and "C:\docs" too:
+                // a drive root's own separator is not counted twice.
+                var basePathLen = (dirInfo.Parent?.FullName.TrimEnd(Path.DirectorySeparatorChar).Length ?? dirInfo.FullName.Length - dirInfo.Name.Length - 1) + 1;
 
                 // Only files are collected, so empty directories are not added to the archive.
                 foreach (var file in dirInfo.GetFiles("*", SearchOption.AllDirectories))
