@@ -112,6 +112,7 @@ namespace DaldeNor.Controls
         private FileSystemItem? _renamingItem = null;
         private const int RenameClickDelayMs = 650;
         private Point _dragStartPoint;
+        private bool _dragFromRow;
         private FileSystemItem? _deferredClickItem = null;
         private System.Threading.CancellationTokenSource? _navCts = null;
 
@@ -376,8 +377,10 @@ namespace DaldeNor.Controls
                 return; // Double click matches MouseDoubleClick; ignore here
             }
 
-            // Recorded before any early return, so a drag can start from any row.
+            // Recorded before any early return, so a drag can start from any row; a press on the
+            // scroll bar or a column header starts none.
             _dragStartPoint = e.GetPosition(null);
+            _dragFromRow = VisualTreeHelper.HitTest(FileList, e.GetPosition(FileList)) is { } rowHit && FindVisualParent<ListViewItem>(rowHit.VisualHit) != null;
 
             // While the rename box is open, clicks must not start another rename.
             if (_renamingItem != null) return;
@@ -488,7 +491,7 @@ namespace DaldeNor.Controls
                 _lastRmbHoverItem = null;
             }
 
-            if (e.LeftButton == MouseButtonState.Pressed)
+            if (e.LeftButton == MouseButtonState.Pressed && _dragFromRow)
             {
                 Point pos = e.GetPosition(null);
                 Vector diff = _dragStartPoint - pos;
@@ -860,8 +863,9 @@ namespace DaldeNor.Controls
                     }
                 }
 
-                // An archive or ISO provider left behind holds its file open until disposed.
-                if (replacedProvider != targetProvider && replacedProvider is ArchiveFileSystemProvider or IsoFileSystemProvider && !_tabs.Any(t => t.Provider == replacedProvider))
+                // An archive, ISO or remote provider left behind holds its file or connection open
+                // until disposed.
+                if (replacedProvider != targetProvider && replacedProvider is ArchiveFileSystemProvider or IsoFileSystemProvider or FtpFileSystemProvider or SftpFileSystemProvider && !_tabs.Any(t => t.Provider == replacedProvider))
                     ((IDisposable)replacedProvider).Dispose();
 
                 // Reapply current in-memory sort order to the newly loaded items directly (avoids double layout flicker)
@@ -2032,7 +2036,10 @@ namespace DaldeNor.Controls
                             Dispatcher.InvokeAsync(() => TxtQiChecksum.Text = "SHA-256: (Přeskočeno pro velké/vzdálené soubory)");
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        if (!ct.IsCancellationRequested) Dispatcher.InvokeAsync(() => TxtQiChecksum.Text = "SHA-256: Chyba – " + ex.Message);
+                    }
                 }, ct);
             }
         }

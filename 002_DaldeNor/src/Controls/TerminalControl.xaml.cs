@@ -25,6 +25,7 @@ namespace DaldeNor.Controls
         private int _historyIndex = -1;
 
         private bool _isDetached = false;
+        private Action<string>? _outputHandler;
 
         // Event to request to be closed by the parent
         public event Action? CloseRequested;
@@ -128,9 +129,8 @@ namespace DaldeNor.Controls
         }
 
         /// <summary>
-        /// Used when the panel moves between windows. History and scroll position are copied, but
-        /// an SSH source gets a new OutputReceived subscription here rather than sharing the old
-        /// one.
+        /// Used when the panel moves between windows. History and scroll position are copied, and
+        /// an SSH source's OutputReceived subscription is taken off it: this terminal gets its own.
         /// </summary>
         public void CopyStateFrom(TerminalControl source)
         {
@@ -146,6 +146,8 @@ namespace DaldeNor.Controls
 
             if (source.SshService != null)
             {
+                source.SshService.OutputReceived -= source._outputHandler;
+                source._outputHandler = null;
                 SetSshService(source.SshService);
             }
             else
@@ -165,8 +167,8 @@ namespace DaldeNor.Controls
                 TxtTerminalType.Text = $" [SSH: {_sshService.Profile.Username}@{_sshService.Profile.Host}{encStr}]";
                 TxtPrompt.Text = $"{_sshService.Profile.Username} >"; // Remote prompt unknown until output arrives
                 
-                // The service this terminal already holds (docking back) has its handler already.
-                if (!alreadyHeld) _sshService.OutputReceived += (text) =>
+                // The service this terminal already holds with its handler gets no second one.
+                if (!alreadyHeld || _outputHandler == null) _sshService.OutputReceived += _outputHandler = (text) =>
                 {
                     // Ensure UI thread safety
                     Dispatcher.Invoke(() => 
@@ -403,10 +405,22 @@ namespace DaldeNor.Controls
             {
                 // Run local command (cmd.exe on Windows)
                 AppendOutput($"{TxtPrompt.Text} {cmd}\n");
+
+                // Each command runs in a new shell, so a change of folder is made here and kept
+                // for the commands that follow.
+                var cd = System.Text.RegularExpressions.Regex.Match(cmd.Trim(), @"^(?:cd|chdir)(?:\s+/d)?(?:\s+|(?=[\\.]))(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (cd.Success)
+                {
+                    string target = Path.GetFullPath(Path.Combine(Directory.Exists(WorkingDirectory) ? WorkingDirectory : @"C:\", cd.Groups[1].Value.Trim().Trim('"')));
+                    if (Directory.Exists(target)) WorkingDirectory = target;
+                    else AppendOutput("[Chyba]: Systém nemůže nalézt uvedenou cestu.\n");
+                    AppendOutput("\n");
+                    return;
+                }
                 
                 // Runs off the UI thread because ReadToEnd blocks until the process closes its
                 // streams.
-                await System.Threading.Tasks.Task.Run(() =>
+                await System.Threading.Tasks.Task.Run(async () =>
                 {
                     try
                     {
@@ -424,11 +438,11 @@ namespace DaldeNor.Controls
                         using var process = Process.Start(psi);
                         if (process != null)
                         {
-                            // Stdout is read to the end before stderr, so a process that fills the
-                            // stderr pipe first can stall here; error text is always shown after
-                            // all normal output.
+                            // Stderr is read while stdout is, so a process that fills the stderr pipe
+                            // first cannot stall; error text is always shown after all normal output.
+                            var errRead = process.StandardError.ReadToEndAsync();
                             string outText = process.StandardOutput.ReadToEnd();
-                            string errText = process.StandardError.ReadToEnd();
+                            string errText = await errRead;
                             process.WaitForExit();
 
                             Dispatcher.Invoke(() =>

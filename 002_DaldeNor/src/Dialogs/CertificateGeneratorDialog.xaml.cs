@@ -176,9 +176,9 @@ namespace DaldeNor.Dialogs
                 // Zpracování SAN
                 if (PnlSan.Visibility == Visibility.Visible && !string.IsNullOrWhiteSpace(TxtSanList.Text))
                 {
-                    // Both comma and semicolon separate entries. Empty pieces are dropped, but a
-                    // piece of only spaces survives and is trimmed to an empty DNS name.
-                    var parts = TxtSanList.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    // Both comma and semicolon separate entries. Pieces are trimmed, and empty or
+                    // blank ones are dropped.
+                    var parts = TxtSanList.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     foreach (var part in parts)
                     {
                         var trimmed = part.Trim();

@@ -57,9 +57,8 @@ namespace DaldeNor.Dialogs
                 TxtMode.Text = "Prohlížení (Jen pro čtení)";
             }
 
-            // The file name is fixed, so every editor window writes its preview to the same temp
-            // path.
-            _tempPreviewFile = Path.Combine(Path.GetTempPath(), "mycmd_live_preview.html");
+            // Each editor window writes its preview to a temp file of its own.
+            _tempPreviewFile = Path.Combine(Path.GetTempPath(), $"mycmd_live_preview_{Guid.NewGuid():N}.html");
 
             _livePreviewTimer = new DispatcherTimer();
             _livePreviewTimer.Interval = TimeSpan.FromMilliseconds(350);
@@ -100,7 +99,7 @@ namespace DaldeNor.Dialogs
 
                 try
                 {
-                    // The shared preview file is removed on close. Any failure to delete it is
+                    // The window's preview file is removed on close. Any failure to delete it is
                     // ignored.
                     if (File.Exists(_tempPreviewFile)) File.Delete(_tempPreviewFile);
                 }
@@ -202,7 +201,7 @@ namespace DaldeNor.Dialogs
 
         private void HighlightSyntax()
         {
-            // Swapping the Document raises TextChanged. The flag makes CodeBox_TextChanged ignore
+            // Replacing the lines raises TextChanged. The flag makes CodeBox_TextChanged ignore
             // that event and stops this method from running again inside itself.
             if (_isHighlighting) return;
             _isHighlighting = true;
@@ -211,7 +210,7 @@ namespace DaldeNor.Dialogs
             {
                 // Save current selection and scroll position
                 int caretOffset = new TextRange(CodeBox.Document.ContentStart, CodeBox.CaretPosition).Text.Length;
-                // Scroll offsets are captured before the document swap, which resets scrolling,
+                // Scroll offsets are captured before the lines are replaced, which resets scrolling,
                 // and are restored at the end.
                 double vOffset = CodeBox.VerticalOffset;
                 double hOffset = CodeBox.HorizontalOffset;
@@ -257,7 +256,15 @@ namespace DaldeNor.Dialogs
                     newDoc.Blocks.Add(p);
                 }
 
-                CodeBox.Document = newDoc;
+                // The lines replace the old ones in the same document. With undo steps to keep, this
+                // is one change block, so the history stays and the pass is one undo step.
+                var blocks = new System.Collections.Generic.List<Block>(newDoc.Blocks);
+                newDoc.Blocks.Clear();
+                bool keepUndo = CodeBox.CanUndo;
+                if (keepUndo) CodeBox.BeginChange();
+                CodeBox.Document.Blocks.Clear();
+                CodeBox.Document.Blocks.AddRange(blocks);
+                if (keepUndo) CodeBox.EndChange();
                 UpdateLineNumbers();
 
                 // Restore cursor position
@@ -463,9 +470,10 @@ namespace DaldeNor.Dialogs
             TxtCharCount.Text = $"Znaků: {text.Length:N0}";
 
             // Stopping and starting again restarts the countdown, so highlighting runs 500 ms
-            // after the last edit rather than once per keystroke.
+            // after the last edit rather than once per keystroke. Undo and redo bring back a
+            // coloured state and start none, which would clear the redo steps.
             _highlightDebounceTimer.Stop();
-            _highlightDebounceTimer.Start();
+            if (e.UndoAction != UndoAction.Undo && e.UndoAction != UndoAction.Redo) _highlightDebounceTimer.Start();
 
             if (BtnLivePreview.IsChecked == true)
             {
@@ -494,8 +502,8 @@ namespace DaldeNor.Dialogs
                         lineIndex++;
                     }
 
-                    // The +1 turns the zero-based offset into a 1-based column.
-                    int colIndex = p.ContentStart.GetOffsetToPosition(pointer) + 1;
+                    // The +1 turns the zero-based count of characters into a 1-based column.
+                    int colIndex = new TextRange(p.ContentStart, pointer).Text.Length + 1;
                     TxtCursorPos.Text = $"Řádek: {Math.Max(1, lineIndex)}, Sloupec: {Math.Max(1, colIndex)}";
                 }
             }
@@ -631,14 +639,22 @@ namespace DaldeNor.Dialogs
 
         #region Toolbar & Undo/Redo/Search
 
+        /// <summary>
+        /// A highlighting pass is an undo step that changes no text, so undo and redo go on until
+        /// the text changes.
+        /// </summary>
         private void BtnUndo_Click(object sender, RoutedEventArgs e)
         {
-            if (CodeBox.CanUndo) { CodeBox.Undo(); UpdateLineNumbers(); }
+            string before = GetEditorText();
+            while (CodeBox.CanUndo) { CodeBox.Undo(); if (GetEditorText() != before) break; }
+            UpdateLineNumbers();
         }
 
         private void BtnRedo_Click(object sender, RoutedEventArgs e)
         {
-            if (CodeBox.CanRedo) { CodeBox.Redo(); UpdateLineNumbers(); }
+            string before = GetEditorText();
+            while (CodeBox.CanRedo) { CodeBox.Redo(); if (GetEditorText() != before) break; }
+            UpdateLineNumbers();
         }
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e) => await SaveAsync();
@@ -714,9 +730,10 @@ namespace DaldeNor.Dialogs
             string query = TxtSearchQuery.Text;
             if (string.IsNullOrEmpty(query)) return;
 
-            // Searching starts just past the caret so repeated Find Next moves forward. If nothing
-            // is found, the second search wraps around to the start of the document.
-            TextPointer startPointer = CodeBox.CaretPosition.GetNextContextPosition(LogicalDirection.Forward) ?? CodeBox.Document.ContentStart;
+            // Searching starts at the end of the selection (the caret when nothing is selected), so
+            // repeated Find Next moves past the last match. If nothing is found, the second search
+            // wraps around to the start of the document.
+            TextPointer startPointer = CodeBox.Selection.End;
             TextRange range = FindTextInRange(new TextRange(startPointer, CodeBox.Document.ContentEnd), query)
                               ?? FindTextInRange(new TextRange(CodeBox.Document.ContentStart, CodeBox.Document.ContentEnd), query);
 
@@ -752,6 +769,11 @@ namespace DaldeNor.Dialogs
                     // Using <= allows a match to end exactly at the end of a text run.
                     if (characterCount <= runLen) return position.GetPositionAtOffset(characterCount) ?? position;
                     characterCount -= runLen;
+                }
+                // TextRange.Text ends each paragraph with "\r\n", which the index counts as two.
+                else if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementEnd && position.Parent is Paragraph)
+                {
+                    characterCount -= 2;
                 }
                 TextPointer next = position.GetNextContextPosition(LogicalDirection.Forward);
                 // If the document ends first, the last position reached is returned instead of
@@ -792,8 +814,7 @@ namespace DaldeNor.Dialogs
                 if (CodeBox.CanUndo)
                 {
                     e.Handled = true;
-                    CodeBox.Undo();
-                    UpdateLineNumbers();
+                    BtnUndo_Click(sender, e);
                 }
             }
             else if ((Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.Y) ||
@@ -804,8 +825,7 @@ namespace DaldeNor.Dialogs
                 if (CodeBox.CanRedo)
                 {
                     e.Handled = true;
-                    CodeBox.Redo();
-                    UpdateLineNumbers();
+                    BtnRedo_Click(sender, e);
                 }
             }
         }

@@ -98,7 +98,8 @@ namespace DaldeNor.Dialogs
         }
 
         /// <summary>
-        /// Runs on a serial-port worker thread, so the text box is updated through the Dispatcher.
+        /// Runs on a serial-port worker thread, so the text box is updated through the Dispatcher,
+        /// without waiting: closing the port on the UI thread waits for this handler to end.
         /// </summary>
         private void ActivePort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -107,7 +108,7 @@ namespace DaldeNor.Dialogs
                 if (_activePort != null && _activePort.IsOpen)
                 {
                     string data = _activePort.ReadExisting();
-                    Dispatcher.Invoke(() =>
+                    Dispatcher.InvokeAsync(() =>
                     {
                         TxtTerminalOutput.AppendText("[PŘIJATO] " + data + "\n");
                         TxtTerminalOutput.ScrollToEnd();

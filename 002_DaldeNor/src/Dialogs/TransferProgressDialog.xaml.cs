@@ -123,9 +123,8 @@ namespace DaldeNor.Dialogs
                         // 359999 s is 99:59:59, which keeps huge estimates from a low speed within
                         // range.
                         TimeSpan ts = TimeSpan.FromSeconds(Math.Min(359999, etaSecs));
-                        // The format shows minutes and seconds only, so hours are dropped: 3725 s
-                        // shows as 02:05.
-                        string etaStr = ts.ToString(@"mm\:ss");
+                        // Hours are counted in full: 3725 s shows as 01:02:05.
+                        string etaStr = $"{(int)ts.TotalHours:00}:{ts.Minutes:00}:{ts.Seconds:00}";
                         TxtTotalRemaining.Text = $"Celkem zbývá: {FileSystemItem.FormatBytes(totalRemBytes)} ({remFilesCount:N0} souborů) • Odhadovaný čas: {etaStr}";
                         TxtSpeed.Text = $"⚡ Rychlost: {value.FormattedSpeed}";
                     }
