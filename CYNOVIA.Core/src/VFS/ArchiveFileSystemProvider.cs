@@ -998,18 +998,18 @@ namespace CYNOVIA.Core.VFS
 
                         // A stack gives a depth-first walk, so folders are visited in reverse
                         // enumeration order.
-                        var queue = new Stack<DirectoryInfo>();
-                        queue.Push(di);
-                        while (queue.Count > 0)
+                        var stack = new Stack<DirectoryInfo>();
+                        stack.Push(di);
+                        while (stack.Count > 0)
                         {
                             ct.ThrowIfCancellationRequested();
-                            var current = queue.Pop();
+                            var current = stack.Pop();
                             onScanFolder?.Invoke(current.FullName, filesToAdd.Count, totalSize);
                             try
                             {
                                 foreach (var sub in current.EnumerateDirectories())
                                 {
-                                    queue.Push(sub);
+                                    stack.Push(sub);
                                 }
                                 foreach (var fileInCurrent in current.EnumerateFiles())
                                 {
@@ -1056,7 +1056,7 @@ namespace CYNOVIA.Core.VFS
                     {
                         ct.ThrowIfCancellationRequested();
                         var batch = filesToAdd.Skip(batchStart).Take(batchSize).ToList();
-                        var compressedChunks = new (string FullFilePath, string EntryName, long Size, byte[] CompressedData)[batch.Count];
+                        var bufferedChunks = new (string FullFilePath, string EntryName, long Size, byte[] Data)[batch.Count];
 
                         System.Threading.Tasks.Parallel.For(0, batch.Count, parallelOptions, idx =>
                         {
@@ -1079,22 +1079,22 @@ namespace CYNOVIA.Core.VFS
                                     using var destMs = new MemoryStream((int)Math.Min(ls, 8192));
 
                                     readFs.CopyTo(destMs);
-                                    compressedChunks[idx] = (fp, rp, ls, destMs.ToArray());
+                                    bufferedChunks[idx] = (fp, rp, ls, destMs.ToArray());
                                 }
                                 else
                                 {
-                                    compressedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
+                                    bufferedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
                                 }
                             }
                             catch
                             {
                                 // A failed read is treated like a large file. The sequential pass
                                 // reopens and streams it, so errors surface there.
-                                compressedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
+                                bufferedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
                             }
                         });
 
-                        foreach (var chunk in compressedChunks)
+                        foreach (var chunk in bufferedChunks)
                         {
                             ct.ThrowIfCancellationRequested();
                             var entry = archive.CreateEntry(chunk.EntryName, level);
@@ -1102,10 +1102,10 @@ namespace CYNOVIA.Core.VFS
                             // Empty data means one of three cases: a large file, a failed read, or
                             // a genuinely empty file. All of these go through the streaming
                             // branch.
-                            if (chunk.CompressedData.Length > 0)
+                            if (chunk.Data.Length > 0)
                             {
                                 using var entryStream = entry.Open();
-                                entryStream.Write(chunk.CompressedData, 0, chunk.CompressedData.Length);
+                                entryStream.Write(chunk.Data, 0, chunk.Data.Length);
                                 processed += chunk.Size;
                             }
                             else
@@ -1195,18 +1195,18 @@ namespace CYNOVIA.Core.VFS
                         var di = new DirectoryInfo(path);
                         int basePathLen = di.Parent != null ? di.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar).Length + 1 : di.FullName.Length;
 
-                        var queue = new Stack<DirectoryInfo>();
-                        queue.Push(di);
-                        while (queue.Count > 0)
+                        var stack = new Stack<DirectoryInfo>();
+                        stack.Push(di);
+                        while (stack.Count > 0)
                         {
                             ct.ThrowIfCancellationRequested();
-                            var current = queue.Pop();
+                            var current = stack.Pop();
                             onScanFolder?.Invoke(current.FullName, filesToAdd.Count, totalSize);
                             try
                             {
                                 foreach (var sub in current.EnumerateDirectories())
                                 {
-                                    queue.Push(sub);
+                                    stack.Push(sub);
                                 }
                                 foreach (var fileInCurrent in current.EnumerateFiles())
                                 {

@@ -1049,9 +1049,9 @@ namespace CYNOVIA.Core.VFS
         {
             // Unlike CombineTargetPath, an empty dir is not replaced by "/". A result like
             // "/a.txt" comes from "/" trimming to "".
-            var base_ = dir.TrimEnd('/');
+            var baseDir = dir.TrimEnd('/');
             var rel   = relativePath.TrimStart('/');
-            return base_ + "/" + rel;
+            return baseDir + "/" + rel;
         }
 
         /// <summary>Returns the parent directory of a remote path using forward slashes.</summary>

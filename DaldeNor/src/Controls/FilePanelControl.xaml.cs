@@ -1139,13 +1139,13 @@ namespace DaldeNor.Controls
 
             // 4. Swap Providers
             var tempProvider = CurrentProvider;
-            var otherAllItems = _allItems;
+            var tempAllItems = _allItems;
 
             CurrentProvider = other.CurrentProvider;
             _allItems = other._allItems;
 
             other.CurrentProvider = tempProvider;
-            other._allItems = otherAllItems;
+            other._allItems = tempAllItems;
 
             // 5. Update Tabs UI & Filters
             RenderTabs();
