@@ -165,8 +165,7 @@ namespace CYNOVIA.Core.VFS
         {
             // Threshold is 2 GiB (2,147,483,648 bytes). Below it no prompt is shown; a null
             // handler also means proceed, so headless callers are never blocked.
-            const long TwoGB = 2L * 1024 * 1024 * 1024;
-            if (estimatedBytes < TwoGB) return true;
+            if (estimatedBytes < ArchiveFileSystemProvider.LargeOperationThresholdBytes) return true;
             if (confirm == null) return true;
 
             // A 3,221,225,472-byte estimate is shown as "3.0 GB". Smaller values print in MB, but
@@ -269,7 +268,7 @@ namespace CYNOVIA.Core.VFS
             bool isSourceRemote  = sourceProvider.ProviderType == FileSystemType.Ftp  || sourceProvider.ProviderType == FileSystemType.Sftp;
 
             // ----------------------------------------------------------------
-            // Case 1: archive → FTP/SFTP  (extract to presci tmp, then upload)
+            // Case 1: archive → FTP/SFTP  (extract to tmp, then upload)
             // ----------------------------------------------------------------
             if (isSourceArchive && isTargetRemote)
             {
