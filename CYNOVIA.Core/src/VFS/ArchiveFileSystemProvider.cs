@@ -1061,36 +1061,33 @@ namespace CYNOVIA.Core.VFS
                         System.Threading.Tasks.Parallel.For(0, batch.Count, parallelOptions, idx =>
                         {
                             var f = batch[idx];
-                            string fp = f.FullPath;
-                            string rp = f.RelativeName;
-                            long ls = f.Size;
 
                             try
                             {
                                 // Only files under 64 MiB are buffered in memory. Larger ones are
                                 // marked with empty data and streamed from disk in the sequential
                                 // pass.
-                                if (ls < 64 * 1024 * 1024)
+                                if (f.Size < 64 * 1024 * 1024)
                                 {
-                                    using var readFs = new FileStream(fp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 131072);
+                                    using var readFs = new FileStream(f.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 131072);
                                     // The initial capacity is capped at 8 KiB. The MemoryStream
                                     // grows as needed, so a large file does not reserve its full
                                     // size up front.
-                                    using var destMs = new MemoryStream((int)Math.Min(ls, 8192));
+                                    using var destMs = new MemoryStream((int)Math.Min(f.Size, 8192));
 
                                     readFs.CopyTo(destMs);
-                                    bufferedChunks[idx] = (fp, rp, ls, destMs.ToArray());
+                                    bufferedChunks[idx] = (f.FullPath, f.RelativeName, f.Size, destMs.ToArray());
                                 }
                                 else
                                 {
-                                    bufferedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
+                                    bufferedChunks[idx] = (f.FullPath, f.RelativeName, f.Size, Array.Empty<byte>());
                                 }
                             }
                             catch
                             {
                                 // A failed read is treated like a large file. The sequential pass
                                 // reopens and streams it, so errors surface there.
-                                bufferedChunks[idx] = (fp, rp, ls, Array.Empty<byte>());
+                                bufferedChunks[idx] = (f.FullPath, f.RelativeName, f.Size, Array.Empty<byte>());
                             }
                         });
 
@@ -1143,11 +1140,9 @@ namespace CYNOVIA.Core.VFS
                     // A single file skips the batching machinery and streams directly, with
                     // progress reported per buffer.
                     var f = filesToAdd[0];
-                    string fp = f.FullPath;
-                    string rp = f.RelativeName;
 
-                    using var entryStream = archive.CreateEntry(rp, level).Open();
-                    using var readFs = new FileStream(fp, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 131072);
+                    using var entryStream = archive.CreateEntry(f.RelativeName, level).Open();
+                    using var readFs = new FileStream(f.FullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 131072);
                     byte[] buf = new byte[131072];
                     int br;
                     while ((br = readFs.Read(buf, 0, buf.Length)) > 0)
@@ -1160,7 +1155,7 @@ namespace CYNOVIA.Core.VFS
                         progress?.Report(new OperationProgress
                         {
                             OperationName = $"Komprese ({cpuCount} CPU jader)...",
-                            CurrentItemName = rp,
+                            CurrentItemName = f.RelativeName,
                             BytesTransferred = processed,
                             TotalBytes = totalSize,
                             SpeedBytesPerSec = elapsed > 0.1 ? (long)(processed / elapsed) : 0
@@ -1235,20 +1230,17 @@ namespace CYNOVIA.Core.VFS
                 {
                     ct.ThrowIfCancellationRequested();
                     var f = filesToAdd[i];
-                    string fp = f.FullPath;
-                    string rp = f.RelativeName;
-                    long ls = f.Size;
 
-                    tw.WriteEntry(fp, rp);
+                    tw.WriteEntry(f.FullPath, f.RelativeName);
                     // Progress advances by a whole file size per entry, so a large file jumps from
                     // 0 to done in one step.
-                    processed += ls;
+                    processed += f.Size;
 
                     double elapsed = sw.Elapsed.TotalSeconds;
                     progress?.Report(new OperationProgress
                     {
                         OperationName = $"Komprese TAR.GZ ({cpuCount} jader CPU)...",
-                        CurrentItemName = rp,
+                        CurrentItemName = f.RelativeName,
                         BytesTransferred = processed,
                         TotalBytes = totalSize,
                         SpeedBytesPerSec = elapsed > 0.1 ? (long)(processed / elapsed) : 0

@@ -1430,13 +1430,11 @@ namespace DaldeNor.Controls
                     break;
             }
 
-            var finalSorted = sorted;
-
             // _allItems is replaced by the sorted list, and DisplayedItems is then rebuilt from
             // it.
             _allItems = new List<FileSystemItem>();
             if (parent != null) _allItems.Add(parent);
-            _allItems.AddRange(finalSorted);
+            _allItems.AddRange(sorted);
 
             ApplyFilter();
         }

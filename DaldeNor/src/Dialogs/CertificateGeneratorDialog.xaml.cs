@@ -181,14 +181,13 @@ namespace DaldeNor.Dialogs
                     var parts = TxtSanList.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     foreach (var part in parts)
                     {
-                        var trimmed = part.Trim();
-                        if (IPAddress.TryParse(trimmed, out _))
+                        if (IPAddress.TryParse(part, out _))
                         {
-                            req.IpAddresses.Add(trimmed);
+                            req.IpAddresses.Add(part);
                         }
                         else
                         {
-                            req.DnsNames.Add(trimmed);
+                            req.DnsNames.Add(part);
                         }
                     }
                 }

@@ -119,7 +119,7 @@ namespace DaldeNor.Dialogs
                     // Estimate time remaining (ETA)
                     if (value.SpeedBytesPerSec > 0)
                     {
-                        double etaSecs = totalRemBytes / (double)value.SpeedBytesPerSec;
+                        double etaSecs = totalRemBytes / value.SpeedBytesPerSec;
                         // 359999 s is 99:59:59, which keeps huge estimates from a low speed within
                         // range.
                         TimeSpan ts = TimeSpan.FromSeconds(Math.Min(359999, etaSecs));
